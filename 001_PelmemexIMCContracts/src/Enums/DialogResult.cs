@@ -1,0 +1,17 @@
+namespace Pelmemex.IMC.Contracts.Enums
+{
+    /// <summary>
+    /// Numeric values mirror the common Windows dialog result codes.
+    /// </summary>
+    public enum DialogResult
+    {
+        None = 0,
+        OK = 1,
+        Cancel = 2,
+        Abort = 3,
+        Retry = 4,
+        Ignore = 5,
+        Yes = 6,
+        No = 7
+    }
+}

@@ -1,0 +1,38 @@
+using CytofShared;
+using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Runtime.Serialization;
+
+namespace CytofShared.Formatters
+{
+    public class MCDSchemaFormatter : IFormatter
+    {
+        public MCDSchemaFormatter()
+        {
+            this.Context = new StreamingContext(StreamingContextStates.File);
+        }
+
+        #region IFormatter Members
+
+        public SerializationBinder Binder { get; set; }
+
+        public StreamingContext Context { get; set; }
+
+        public ISurrogateSelector SurrogateSelector { get; set; }
+
+        public object Deserialize(Stream serializationStream)
+        {
+            var b = new BinaryFormatter();
+            return b.Deserialize(serializationStream);
+        }
+
+        public void Serialize(Stream serializationStream, object graph)
+        {
+            var schemas = graph as MCDSchemas;
+            if (schemas == null) return;
+            var serializer = new BinaryFormatter();
+            serializer.Serialize(serializationStream, schemas);
+        }
+        #endregion IFormatter Members
+    }
+}

@@ -1,0 +1,54 @@
+#region
+
+using System.IO;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
+using Pelmemex.Shared.ComponentModel;
+
+#endregion
+
+namespace CytofShared
+{
+    public class MCDDataFormatter : IFormatter
+    {
+        #region ctor
+
+        public MCDDataFormatter()
+        {
+            Context = new StreamingContext(StreamingContextStates.File);
+        }
+
+        #endregion
+
+        #region public properties
+
+        public SerializationBinder Binder { get; set; }
+        public StreamingContext Context { get; set; }
+        public ISurrogateSelector SurrogateSelector { get; set; }
+
+        #endregion
+
+        #region Deserialize
+
+        public object Deserialize(Stream serializationStream)
+        {
+            var binaryFormatter = new BinaryFormatter(null, Context);
+            var graph = binaryFormatter.Deserialize(serializationStream);
+            return graph;
+        }
+
+        #endregion
+
+        #region Serialize
+
+        public void Serialize(Stream serializationStream, object graph)
+        {
+            if (graph == null)
+                return;
+            var binaryFormatter = new BinaryFormatter(null, Context);
+            binaryFormatter.Serialize(serializationStream, graph);
+        }
+
+        #endregion
+    }
+}

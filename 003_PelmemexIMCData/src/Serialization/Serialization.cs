@@ -1,0 +1,60 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Xml;
+using System.Xml.Serialization;
+
+namespace Pelmemex.IMC.Data.Serialization
+{
+    public static class Serialization
+    {
+        public static object ConvertByteArrayToDataset(byte[] array)
+        {
+            var obj = new object();
+            try
+            {
+                using (var strm = new MemoryStream(array))
+                {
+                    var formatter = new BinaryFormatter();
+                    obj = formatter.Deserialize(strm);
+                }
+            }
+            catch (Exception)
+            {
+            }
+            return obj;
+        }
+
+        public static byte[] ConvertDataSetToByteArray(object obj)
+        {
+            byte[] buf = null;
+            using (var ms = new MemoryStream())
+            {
+                var formatter = new BinaryFormatter();
+                formatter.Serialize(ms, obj);
+                buf = ms.ToArray();
+            }
+            return buf;
+        }
+
+        public static object DeserializeFromXml(string filename, XmlSerializer serializer)
+        {
+            var obj = new object();
+            using (var fs = new FileStream(filename, FileMode.Open, FileAccess.Read))
+            {
+                var reader = XmlReader.Create(fs);
+                obj = serializer.Deserialize(reader);
+            }
+            return obj;
+        }
+
+        public static void SerializeToXml(object obj, string filename)
+        {
+            var xdsx = new XmlSerializer(obj.GetType());
+            var stream = File.Create(filename);
+            xdsx.Serialize(stream, obj);
+            stream.Close();
+        }
+    }
+}
