@@ -163,7 +163,7 @@ namespace Pelmemex.IMC.Data
             imcDataset.CreateNewRoi(id, description, acqDataStartOffset, acqDataEndOffset, afterAblationImageStartOffset, beforeAblationImageStartOffset, maxX, maxY, ablationDistanceBetweenShotsX, ablationDistanceBetweenShotsY, acqStartTime);
         }
 
-        public void CreateNewROIChannel(int channelOrder, string channelName, string channelLabel, Pelmemex.IMC.Contracts.Enums.ChannelType type = IMC.Contracts.Enums.ChannelType.Unknown)
+        public void CreateNewROIChannel(int channelOrder, string channelName, string channelLabel, Pelmemex.IMC.Contracts.Enums.ChannelType type = IMC.Contracts.Enums.ChannelType.Ion)
         {
             imcDataset.CreateNewRoiChannel(channelOrder, channelName, channelLabel, type);
         }
@@ -439,7 +439,7 @@ namespace Pelmemex.IMC.Data
                 {
                     if (rawArray == null)
                     {
-                        // Only TotalIonCurrent and Unknown channels are loaded. For any other type
+                        // Only TotalIonCurrent and Ion channels are loaded. For any other type
                         // rawArray stays null and RawData returns null.
                         switch (Channel.Type)
                         {
@@ -447,7 +447,7 @@ namespace Pelmemex.IMC.Data
                                 ReadTotalIonCurrent();
                                 break;
 
-                            case IMC.Contracts.Enums.ChannelType.Unknown:
+                            case IMC.Contracts.Enums.ChannelType.Ion:
                                 ReadRawData();
                                 break;
                         }

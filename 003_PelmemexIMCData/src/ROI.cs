@@ -115,7 +115,7 @@ namespace Pelmemex.IMC.Data
 
         public List<ROIChannel> AllChannelsList { get; set; }
 
-        public IEnumerable<ROIChannel> ChannelsList => AllChannelsList.Where(x => x.Type == ChannelType.Signal);
+        public IEnumerable<ROIChannel> ChannelsList => AllChannelsList.Where(x => x.Type == ChannelType.Ion);
 
         public int ColorDepth
         {
@@ -227,7 +227,7 @@ namespace Pelmemex.IMC.Data
 
         public IEnumerable<ROIChannel> MergedChannels => AllChannelsList.Where(x => x.IsMerged);
 
-        public ROIChannel TotalIonCurrentChannel => AllChannelsList.FirstOrDefault(x => x.Type == ChannelType.Tic);
+        public ROIChannel TotalIonCurrentChannel => AllChannelsList.FirstOrDefault(x => x.Type == ChannelType.TotalIonCurrent);
 
         public float[,,] MergedData
         {
@@ -333,7 +333,7 @@ namespace Pelmemex.IMC.Data
                 serializer.Size = currentNumberOfFloatsToRead * columnsCount * 4;
                 serializer.ReadOffset = AcqDataStartOffset + pointer * columnsCount * 4;
 
-                float[] data = ((PageDataFormatter)serializer.Deserialize(PanoramaData.Parent.Filename)).Floats;
+                float[] data = ((DataFormatter)serializer.Deserialize(PanoramaData.Parent.Filename)).Floats;
                 for (int i = 0; i < currentNumberOfFloatsToRead; i++)
                 {
                     ImageRow row = new ImageRow()
@@ -371,7 +371,7 @@ namespace Pelmemex.IMC.Data
 
         private void AddTICChannel()
         {
-            Add(new ROIChannel(this, "TotalIonCurrent", string.Empty, -1, ChannelType.Tic));
+            Add(new ROIChannel(this, "TotalIonCurrent", string.Empty, -1, ChannelType.TotalIonCurrent));
         }
 
         private void SetMaxGlobalIntensity(float intensity)

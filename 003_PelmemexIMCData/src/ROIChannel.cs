@@ -52,7 +52,7 @@ namespace Pelmemex.IMC.Data
         [NonSerialized]
         private ImageSource thumbnail;
 
-        public ROIChannel(ROI roi, string channelName, string label, int order, ChannelType type = ChannelType.Signal)
+        public ROIChannel(ROI roi, string channelName, string label, int order, ChannelType type = ChannelType.Ion)
         {
             ROI = roi;
             Type = type;
@@ -411,7 +411,7 @@ namespace Pelmemex.IMC.Data
         /// </summary>
         private string GetChannelName(string channel, string label)
         {
-            if (Type != ChannelType.Signal) return channel;
+            if (Type != ChannelType.Ion) return channel;
 
             char[] delims = { '(', ')' };
             string[] parts = channel.Split(delims);

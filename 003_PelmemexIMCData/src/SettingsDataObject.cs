@@ -88,6 +88,9 @@ namespace Pelmemex.IMC.Data
         public void LoadXml(string filename)
         {
             var obj = Serialization.Serialization.DeserializeFromXml(filename, new XmlSerializer(typeof(SettingsDataObject))) as SettingsDataObject;
+            // XmlSerializer appends the file's settings after the default one that the constructor
+            // adds, so that default is dropped.
+            obj?.SettingsList.RemoveAt(0);
             SetData(obj);
         }
 

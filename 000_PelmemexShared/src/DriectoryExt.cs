@@ -1,0 +1,22 @@
+using System.IO;
+
+namespace Pelmemex.Shared
+{
+    public static class DriectoryExt
+    {
+        /// <summary>
+        /// Returns path when nothing exists there yet, otherwise the first of "path (1)", "path
+        /// (2)", ... that does not exist.
+        /// </summary>
+        public static string NextAvailableDirectoryname(string path)
+        {
+            var candidate = path;
+            for (var i = 1; Directory.Exists(candidate) || File.Exists(candidate); i++)
+            {
+                candidate = $"{path} ({i})";
+            }
+
+            return candidate;
+        }
+    }
+}
