@@ -1,5 +1,5 @@
 using Pelmemex.Shared.ComponentModel;
-using MCDSchema;
+using static CytofShared.MCDSchema;
 
 
 namespace CytofShared

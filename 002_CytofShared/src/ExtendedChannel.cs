@@ -1,4 +1,4 @@
-using MCDSchema;
+using static CytofShared.MCDSchema;
 using System.ComponentModel;
 
 namespace CytofShared

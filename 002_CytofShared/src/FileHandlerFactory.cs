@@ -5,8 +5,6 @@ using System.IO;
 using Pelmemex.IMC.Contracts.Interfaces;
 using CytofShared;
 using Pelmemex.IMC.Contracts.Enums;
-using Pelmemex.IMC.Contracts.FileHandlingService;
-using Pelmemex.IMC.Contracts.LogService;
 
 
 namespace CytofShared

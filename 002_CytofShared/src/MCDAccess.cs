@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Data;
-using Shared;
 using System.Collections;
 using System.ComponentModel.Composition;
 using System.ComponentModel;

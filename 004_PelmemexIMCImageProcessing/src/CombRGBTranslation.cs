@@ -1,6 +1,5 @@
 using System.ComponentModel.Composition;
 using System.Threading;
-using Pelmemex.Imaging.Bitmaps;
 using Pelmemex.IMC.Contracts;
 using Pelmemex.IMC.Contracts.Interfaces;
 using Pelmemex.IMC.Data;
@@ -11,7 +10,7 @@ namespace Pelmemex.IMC.ImageProcessing
     /// A pipeline step that adds this channel's colour image into the region's merged image.
     /// </summary>
     [Export(typeof(IPixelOperation<ROIChannel>))]
-    [ExportMetadata("Operation", PixelOperationName.CombineRGB)]
+    [ExportMetadata("Operation", PixelOperationName.CombRGBTranslation)]
     [PartCreationPolicy(CreationPolicy.NonShared)]
     public class CombRGBTranslation : PixelOperationBase
     {

@@ -1,6 +1,5 @@
 using System.ComponentModel.Composition;
 using System.Windows.Media.Imaging;
-using Pelmemex.Imaging.Bitmaps;
 using Pelmemex.IMC.Contracts;
 using Pelmemex.IMC.Contracts.Interfaces;
 using Pelmemex.IMC.Data;
@@ -11,7 +10,7 @@ namespace Pelmemex.IMC.ImageProcessing
     /// A pipeline step that renders Page.BGR and stores a scaled thumbnail on the channel.
     /// </summary>
     [Export(typeof(IPixelOperation<ROIChannel>))]
-    [ExportMetadata("Operation", PixelOperationName.ProcessImageData)]
+    [ExportMetadata("Operation", PixelOperationName.CreateImage)]
     [PartCreationPolicy(CreationPolicy.NonShared)]
     public class CreateImage : PixelOperationBase
     {

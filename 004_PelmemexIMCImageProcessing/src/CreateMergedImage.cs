@@ -1,6 +1,5 @@
 using System.ComponentModel.Composition;
 using System.Windows.Media.Imaging;
-using Pelmemex.Imaging.Bitmaps;
 using Pelmemex.IMC.Contracts;
 using Pelmemex.IMC.Contracts.Interfaces;
 using Pelmemex.IMC.Data;
@@ -11,7 +10,7 @@ namespace Pelmemex.IMC.ImageProcessing
     /// A pipeline step that turns the region's accumulated merged data into a frozen bitmap.
     /// </summary>
     [Export(typeof(IPixelOperation<ROIChannel>))]
-    [ExportMetadata("Operation", PixelOperationName.MergedImage)]
+    [ExportMetadata("Operation", PixelOperationName.CreateMergedImage)]
     [PartCreationPolicy(CreationPolicy.NonShared)]
     public class CreateMergedImage : PixelOperationBase
     {

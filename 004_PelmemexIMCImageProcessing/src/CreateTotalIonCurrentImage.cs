@@ -1,6 +1,5 @@
 using System.ComponentModel.Composition;
 using System.Windows.Media.Imaging;
-using Pelmemex.Imaging.Bitmaps;
 using Pelmemex.IMC.Contracts;
 using Pelmemex.IMC.Contracts.Interfaces;
 using Pelmemex.IMC.Data;
@@ -12,7 +11,7 @@ namespace Pelmemex.IMC.ImageProcessing
     /// set to true.
     /// </summary>
     [Export(typeof(IPixelOperation<ROIChannel>))]
-    [ExportMetadata("Operation", PixelOperationName.TotalIonCurrent)]
+    [ExportMetadata("Operation", PixelOperationName.CreateTotalIonCurrentImage)]
     [PartCreationPolicy(CreationPolicy.NonShared)]
     public class CreateTotalIonCurrentImage : PixelOperationBase
     {

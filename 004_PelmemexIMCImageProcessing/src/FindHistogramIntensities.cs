@@ -1,5 +1,4 @@
 using System.ComponentModel.Composition;
-using Pelmemex.Imaging.Bitmaps;
 using Pelmemex.IMC.Contracts;
 using Pelmemex.IMC.Contracts.Interfaces;
 using Pelmemex.IMC.Data;
@@ -10,7 +9,7 @@ namespace Pelmemex.IMC.ImageProcessing
     /// A pipeline step that fills the channel's histogram intensities after earlier steps have run.
     /// </summary>
     [Export(typeof(IPixelOperation<ROIChannel>))]
-    [ExportMetadata("Operation", PixelOperationName.CalculateHistogramIntensities)]
+    [ExportMetadata("Operation", PixelOperationName.FindHistogramIntensities)]
     [PartCreationPolicy(CreationPolicy.NonShared)]
     public class FindHistogramIntensities : PixelOperationBase
     {

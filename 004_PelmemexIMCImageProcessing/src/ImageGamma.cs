@@ -10,7 +10,7 @@ namespace Pelmemex.IMC.ImageProcessing
     /// all three planes.
     /// </summary>
     [Export(typeof(IPixelOperation<ROIChannel>))]
-    [ExportMetadata("Operation", PixelOperationName.FilterGamma)]
+    [ExportMetadata("Operation", PixelOperationName.Gamma)]
     [PartCreationPolicy(CreationPolicy.NonShared)]
     public class ImageGamma : PixelOperationBase
     {

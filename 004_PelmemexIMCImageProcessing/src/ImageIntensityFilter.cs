@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel.Composition;
 using System.Linq;
-using Pelmemex.Imaging.Bitmaps;
 using Pelmemex.IMC.Contracts;
 using Pelmemex.IMC.Contracts.Interfaces;
 using Pelmemex.IMC.Data;
@@ -13,7 +12,7 @@ namespace Pelmemex.IMC.ImageProcessing
     /// three planes.
     /// </summary>
     [Export(typeof(IPixelOperation<ROIChannel>))]
-    [ExportMetadata("Operation", PixelOperationName.FilterIntensity)]
+    [ExportMetadata("Operation", PixelOperationName.IntensityFiltering)]
     [PartCreationPolicy(CreationPolicy.NonShared)]
     public class ImageIntensityFilter : PixelOperationBase
     {

@@ -2,7 +2,6 @@ using System.ComponentModel.Composition;
 using Pelmemex.IMC.Contracts;
 using Pelmemex.IMC.Contracts.Interfaces;
 using Pelmemex.IMC.ImageProcessing;
-using Pelmemex.Imaging.Bitmaps;
 using Pelmemex.IMC.Data;
 
 namespace Pelmemex.IMC.ImageProcessing

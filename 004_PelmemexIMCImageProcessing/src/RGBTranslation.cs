@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel.Composition;
 using System.Linq;
 using System.Threading;
-using Pelmemex.Imaging.Bitmaps;
 using Pelmemex.IMC.Contracts;
 using Pelmemex.IMC.Contracts.Interfaces;
 using Pelmemex.IMC.Data;
@@ -14,7 +13,7 @@ namespace Pelmemex.IMC.ImageProcessing
     /// per-channel colour percentage.
     /// </summary>
     [Export(typeof(IPixelOperation<ROIChannel>))]
-    [ExportMetadata("Operation", PixelOperationName.TranslateRGB)]
+    [ExportMetadata("Operation", PixelOperationName.RGBTranslation)]
     [PartCreationPolicy(CreationPolicy.NonShared)]
     public class RGBTranslation : PixelOperationBase
     {

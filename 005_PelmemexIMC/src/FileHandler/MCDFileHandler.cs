@@ -152,11 +152,11 @@ namespace Pelmemex.IMC.FileHandler
                                 
                 foreach (var acquistionROI in acquistionROIs)
                 {
-                    // Only the first acquisition of each ROI is used. Missing or disabled
-                    // acquisitions are skipped.
+                    // Only the first acquisition of each ROI is used. Missing ones and
+                    // acquisitions without data are skipped.
                     var acquisition = this.mcdSchemas.InternalSchema.Acquisition.FirstOrDefault(x => x.AcquisitionROIID == acquistionROI.ID);
 
-                    if(acquisition != null && acquisition.Status == AcquisitionStatus.Enabled)
+                    if(acquisition != null && acquisition.Status == AcquisitionStatus.Done)
                     {
                         // X, Y and Z are coordinate columns, not measurement channels, so they are
                         // left out here.

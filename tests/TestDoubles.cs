@@ -1,0 +1,21 @@
+using System.Collections.Generic;
+using Pelmemex.IMC.Contracts.Enums;
+using Pelmemex.IMC.Contracts.Interfaces;
+
+namespace Pelmemex.IMC.Tests
+{
+    /// <summary>
+    /// Stands in for the program's message box service, which is WPF; records what it was asked to
+    /// show.
+    /// </summary>
+    public class MessageServiceDouble : IMessageService
+    {
+        public List<string> Messages { get; } = new List<string>();
+
+        public DialogResult ShowMessage(string message, string caption, MessageButtons buttons, MessageIcon image)
+        {
+            this.Messages.Add(message);
+            return DialogResult.OK;
+        }
+    }
+}
