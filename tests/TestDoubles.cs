@@ -18,4 +18,23 @@ namespace Pelmemex.IMC.Tests
             return DialogResult.OK;
         }
     }
+
+    /// <summary>
+    /// Stands in for the program's window service, which is WPF; does nothing.
+    /// </summary>
+    public class ViewServiceDouble : IViewService
+    {
+        public void CloseMainWindow()
+        {
+        }
+
+        public IView GetView(string type)
+        {
+            return null;
+        }
+
+        public void OpenWindowsExplorer(string path)
+        {
+        }
+    }
 }

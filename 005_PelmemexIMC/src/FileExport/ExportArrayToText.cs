@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.IO;
+using System.Threading;
 using Pelmemex.IMC.Contracts;
 using Pelmemex.IMC.Contracts.Enums;
 using Pelmemex.IMC.Contracts.Interfaces;
@@ -8,7 +10,7 @@ using Pelmemex.IMC.Contracts.Interfaces;
 namespace Pelmemex.IMC.FileExport
 {
     [Export( typeof( IFileExportStrategy ) )]
-    [ExportMetadata( "FileType", FileType.CSV )]
+    [ExportMetadata( "FileType", FileType.Text )]
     [ExportMetadata( "DataType", ExportDataType.Array )]
     [PartCreationPolicy( CreationPolicy.NonShared )]
     public class ExportArrayToText : ExportBase
@@ -26,6 +28,11 @@ namespace Pelmemex.IMC.FileExport
         public override bool CanRescale
         {
             get { return false; }
+        }
+
+        public override void Export( IEnumerable<object> exportable, CancellationToken cancelToken, IReportProgress progressReport )
+        {
+            throw new NotSupportedException();
         }
 
         public override void Export( object exportable )

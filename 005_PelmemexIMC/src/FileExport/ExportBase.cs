@@ -163,13 +163,13 @@ namespace Pelmemex.IMC.FileExport
                 // "63Cu_63Cu.ome.tiff".
                 string filename = $@"{GetExportSubFolderName(roi, Folder)}\{GetChannelIDforExport(channel.Channel)}_{(string.IsNullOrEmpty(channel.Label) ? GetChannelIDforExport(channel.Channel) : channel.Label)}{Extension}";
 
-                // File types other than Gray16 and Gray32 write nothing.
+                // File types other than OmeTiffGray16 and OmeTiffGray32 write nothing.
                 switch (cfileType)
                 {
-                    case FileType.Gray16:
+                    case FileType.OmeTiffGray16:
                         ImageProcessing.CreateTiff16(filename, channel.AsEnumerable(), IsRescaled, false, cancellationToken, progressReport); 
                         break;
-                    case FileType.Gray32:
+                    case FileType.OmeTiffGray32:
                         ImageProcessing.CreateTiff32(filename, channel.AsEnumerable(), IsRescaled, false, cancellationToken, progressReport); 
                         break;
                 }
@@ -184,10 +184,10 @@ namespace Pelmemex.IMC.FileExport
         {
             switch (cfileType)
             {
-                case FileType.Gray16:
+                case FileType.OmeTiffGray16:
                     ImageProcessing.CreateTiff16(multiFname, channels, IsRescaled, false, cancellationToken, progressReport);
                     break;
-                case FileType.Gray32:
+                case FileType.OmeTiffGray32:
                     ImageProcessing.CreateTiff32(multiFname, channels, IsRescaled, true, cancellationToken, progressReport);
                     break;
             }
@@ -283,7 +283,7 @@ namespace Pelmemex.IMC.FileExport
 
         protected void ExportCanceled()
         {
-            MessageService.ShowMessage(@"Export canceled by user.", @"Export Canceled", MessageButtons.Ok, MessageIcon.Warning);
+            MessageService.ShowMessage(@"Export canceled by user.", @"Export Canceled", MessageButtons.OK, MessageIcon.Warning);
         }
 
         protected void ExportComplete()
@@ -293,7 +293,7 @@ namespace Pelmemex.IMC.FileExport
 
         protected void ExportError(Exception exec)
         {
-            MessageService.ShowMessage("Export cannot proceed due to the following error:\n" + exec.Message, @"Export Error", MessageButtons.Ok, MessageIcon.Error);
+            MessageService.ShowMessage("Export cannot proceed due to the following error:\n" + exec.Message, @"Export Error", MessageButtons.OK, MessageIcon.Error);
         }
 
         // This method is used by derived classes

@@ -14,7 +14,7 @@ using Pelmemex.Shared;
 namespace Pelmemex.IMC.FileExport
 {
     [Export(typeof(IFileExportStrategy))]
-    [ExportMetadata("FileType", FileType.Gray16)]
+    [ExportMetadata("FileType", FileType.OmeTiffGray16)]
     [ExportMetadata("DataType", ExportDataType.ROI)]
     [PartCreationPolicy(CreationPolicy.NonShared)]
     public class ExportROIToOmeTiffGray16 : ExportBase
@@ -58,7 +58,7 @@ namespace Pelmemex.IMC.FileExport
                 bool any = false;
                 foreach (var roi in rois)
                 {
-                    bool cur = ExportRoItoTiff(roi, cancelToken, progressReport, FileType.Gray16);
+                    bool cur = ExportRoItoTiff(roi, cancelToken, progressReport, FileType.OmeTiffGray16);
                     any |= cur;
                 }
                 return any;

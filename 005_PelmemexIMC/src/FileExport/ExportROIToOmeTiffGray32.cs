@@ -13,7 +13,7 @@ using Pelmemex.Shared;
 namespace Pelmemex.IMC.FileExport
 {
     [Export(typeof(IFileExportStrategy))]
-    [ExportMetadata("FileType", FileType.Gray32)]
+    [ExportMetadata("FileType", FileType.OmeTiffGray32)]
     [ExportMetadata("DataType", ExportDataType.ROI)]
     [PartCreationPolicy(CreationPolicy.NonShared)]
     public class ExportROIToOmeTiffGray32 : ExportBase
@@ -56,7 +56,7 @@ namespace Pelmemex.IMC.FileExport
 
                 foreach (var roi in rois)
                 {
-                    bool cur = ExportRoItoTiff(roi, cancelToken, progressReport, FileType.Gray32);
+                    bool cur = ExportRoItoTiff(roi, cancelToken, progressReport, FileType.OmeTiffGray32);
                     any |= cur;
                 }
                 return any;

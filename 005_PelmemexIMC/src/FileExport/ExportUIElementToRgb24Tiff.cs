@@ -13,7 +13,7 @@ namespace Pelmemex.IMC.FileExport
     /// supported.
     /// </summary>
     [Export(typeof(IFileExportStrategy))]
-    [ExportMetadata("FileType", FileType.Gray)]
+    [ExportMetadata("FileType", FileType.TiffRgb24)]
     [ExportMetadata("DataType", ExportDataType.UIElement)]
     [PartCreationPolicy(CreationPolicy.NonShared)]
     public class ExportUIElementToRgb24Tiff : ExportBase

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Media.Imaging;
 using CytofShared;
+using CytofShared.Formatters;
 using Pelmemex.IMC.Contracts.Interfaces;
 using Pelmemex.IMC.Data;
 using Pelmemex.IMC.Data.Serialization.Formatters;

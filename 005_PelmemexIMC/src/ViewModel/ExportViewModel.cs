@@ -71,11 +71,11 @@ namespace Pelmemex.IMC.ViewModel
 			// accept them unchanged.
 			Export.Filename = Path.GetFileNameWithoutExtension(DataAccess.DisplayFilename);
 			Export.Folder = Path.GetDirectoryName(DataAccess.DisplayFilename);
-			Export.SelectedDataType = ExportDataType.Frame;
-			Export.SelectedFileType = FileType.Tiff;
+			Export.SelectedDataType = ExportDataType.ROI;
+			Export.SelectedFileType = FileType.OmeTiffGray32;
 			CurrentPanorama = DataAccess.Panoramas.FirstOrDefault();
-			// Only TIFF, OME and CSV strategies are offered, each listed once.
-			AvailableStrategies = CollectionViewSource.GetDefaultView(Export.Strategies.Distinct().Where(x => x == FileType.Tiff || x == FileType.ome || x == FileType.csv));
+			// Only the 32-bit and 16-bit OME-TIFF and the text strategies are offered, each listed once.
+			AvailableStrategies = CollectionViewSource.GetDefaultView(Export.Strategies.Distinct().Where(x => x == FileType.OmeTiffGray32 || x == FileType.OmeTiffGray16 || x == FileType.Text));
 			SelectAllPanoramasForExport();
 		}
 

@@ -3,7 +3,6 @@ using CytofShared;
 using Pelmemex.IMC.Contracts.Enums;
 using Pelmemex.IMC.Contracts.Interfaces;
 using Pelmemex.IMC.Data;
-using Pelmemex.IMC.Events;
 
 namespace Pelmemex.IMC.ViewModel
 {
