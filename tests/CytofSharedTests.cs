@@ -88,6 +88,22 @@ namespace Pelmemex.IMC.Tests
         }
 
         [Fact]
+        public void SaveAsCopiesTheFileAndPointsItsSlidesAtTheCopy()
+        {
+            var original = Path.Combine(this.folder, "original.mcd");
+            var copy = Path.Combine(this.folder, "copy.mcd");
+            var handler = new MCDFileHandler();
+            handler.Create(original);
+            var schemas = NewSchemas();
+
+            handler.SaveAs(copy, schemas);
+
+            Assert.Equal(copy, handler.Filename);
+            Assert.Equal(copy, new MCDFileHandler().Read(copy).InternalSchema.Slide.Single().Filename);
+            Assert.Single(new MCDFileHandler().Read(original).InternalSchema.Acquisition);
+        }
+
+        [Fact]
         public void ReadRepairsAMissingSchemaFooterFromTheBackup()
         {
             var file = Path.Combine(this.folder, "cut.mcd");
