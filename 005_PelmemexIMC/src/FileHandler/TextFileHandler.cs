@@ -270,10 +270,10 @@ namespace Pelmemex.IMC.FileHandler
                 // Convert.ToSingle cannot parse throws at that point.
                 var floats = lines.Skip(1).Where(l => !string.IsNullOrEmpty(l)).Select(x => x.Split('\t').Select((y, i) => new { Value = Convert.ToSingle(y), Index = i }).Where(y => y.Index >= xColumnIndex).Select(y => y.Value)).SelectMany(x => x);
 
-                // Width and height are the largest X and Y values in the file, not counts. Each of
-                // these lines re-reads the whole file.
-                width = lines.Skip(1).Where(l => !string.IsNullOrEmpty(l)).Select(x => Convert.ToInt32(x.Split('\t')[xColumnIndex])).Max();
-                height = lines.Skip(1).Where(l => !string.IsNullOrEmpty(l)).Select(x => Convert.ToInt32(x.Split('\t')[yColumnIndex])).Max();
+                // Width and height are the pixel counts: the largest X and Y values in the file plus
+                // one, as X and Y start at 0. Each of these lines re-reads the whole file.
+                width = lines.Skip(1).Where(l => !string.IsNullOrEmpty(l)).Select(x => Convert.ToInt32(x.Split('\t')[xColumnIndex])).Max() + 1;
+                height = lines.Skip(1).Where(l => !string.IsNullOrEmpty(l)).Select(x => Convert.ToInt32(x.Split('\t')[yColumnIndex])).Max() + 1;
 
                 // The order matters: create the file, then truncate it, then build the schema, so
                 // that WriteOffset is the start of the data.

@@ -53,7 +53,7 @@ namespace Pelmemex.IMC.ViewModel
             OpenCommand = new RelayCommand(o => Open());
             SaveAsCommand = new RelayCommand(o => SaveAs(), o => FileHandler != null);
             RenderCommand = new RelayCommand(o => Render(false), o => DataAccess.SelectedROI != null);
-            CancelCommand = new RelayCommand(o => CancelRendering(), o => ReportProgress.IsVisible);
+            CancelCommand = new RelayCommand(o => CancelRendering());
             ExportCommand = new RelayCommand(o => ShowExport(), o => DataAccess.AllROIs.Any());
             HistogramCommand = new RelayCommand(o => ShowHistogram(), o => DataAccess.SelectedROI?.MergedBitmap != null);
             AddRegionCommand = new RelayCommand(o => AddRegion(), o => DataAccess.SelectedROI != null);
@@ -148,8 +148,11 @@ namespace Pelmemex.IMC.ViewModel
             try
             {
                 var rect = new Rect(RegionX, RegionY, RegionWidth, RegionHeight);
+                // The statistics are computed first, so that a rectangle past the ROI's edge throws
+                // before the region is listed.
+                var stats = DataAccess.SelectedROI.ChannelsList.ToDictionary(x => x, x => commonAlgorithms.CalculateImageData(x.Page.RawData, rect));
                 var region = DataAccess.AddRegion(DataAccess.SelectedROI.ChannelsList, rect);
-                region.ROIStatsList.ForEach(x => x.SetStats(commonAlgorithms.CalculateImageData(x.Channel.Page.RawData, rect)));
+                region.ROIStatsList.ForEach(x => x.SetStats(stats[x.Channel]));
                 DataAccess.SelectedRegion = region;
             }
             catch (Exception ex)
