@@ -30,5 +30,31 @@ namespace Pelmemex.IMC.Tests
             Assert.Equal(2, stats.StdDev, 5);
             Assert.Equal(50, stats.CVPercentage, 3);
         }
+
+        [Fact]
+        public void ScaleTo256ReturnsAScaledCopyAndLeavesTheInputAlone()
+        {
+            var data = new float[,,] { { { 2, 4, 1 }, { 1, 2, 4 } } };
+
+            var scaled = new CommonAlgorithms().ScaleTo256(data);
+
+            Assert.Equal(new float[,,] { { { 255, 255, 63.75f }, { 127.5f, 127.5f, 255 } } }, scaled);
+            Assert.Equal(new float[,,] { { { 2, 4, 1 }, { 1, 2, 4 } } }, data);
+        }
+
+        [Fact]
+        public void IntegralsClipANegativeStartToTheArray()
+        {
+            var source = new float[,,] { { { 1, 1, 1 }, { 2, 2, 2 } }, { { 3, 3, 3 }, { 4, 4, 4 } } };
+            var algorithms = new CommonAlgorithms();
+
+            algorithms.CalculateXIntegrals(source, out var xFromZero, 4, 0, 2);
+            algorithms.CalculateXIntegrals(source, out var xFromNegative, 4, -1, 2);
+            algorithms.CalculateYIntegrals(source, out var yFromZero, 4, 0, 2);
+            algorithms.CalculateYIntegrals(source, out var yFromNegative, 4, -1, 2);
+
+            Assert.Equal(xFromZero, xFromNegative);
+            Assert.Equal(yFromZero, yFromNegative);
+        }
     }
 }

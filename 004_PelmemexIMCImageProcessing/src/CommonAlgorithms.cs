@@ -28,7 +28,7 @@ namespace Pelmemex.IMC.ImageProcessing
             float v;
 
             float integral = 0.0f;
-            float max = 0;
+            float max = float.MinValue;
             float min = float.MaxValue;
             float max_2 = 0.0f;
             float min_2 = 0.0f;
@@ -179,8 +179,8 @@ namespace Pelmemex.IMC.ImageProcessing
             int ic = 0;
             int sizeY = source.GetLength(0);
 
-            // The column range is clipped to the array width. Reads still use i + r1, so a
-            // negative r1 shifts the index below zero.
+            // The column range is clipped to the array width, and reads start at the clipped
+            // first column.
             int sizexi = Math.Min(r2, source.GetLength(1)) - Math.Max(r1, 0);
             int rc = 3;
             float integralt = 0.0f;
@@ -203,7 +203,7 @@ namespace Pelmemex.IMC.ImageProcessing
                     while (x < sizeY)
                     {
                         // Sums one channel down every row for the current column.
-                        integralt += source[x, i + r1, ic];
+                        integralt += source[x, i + Math.Max(r1, 0), ic];
                         x++;
                     }
 
@@ -301,7 +301,8 @@ namespace Pelmemex.IMC.ImageProcessing
             int ic = 0;
             int sizeX = 0;
 
-            // The row range is clipped to the array height, and reads are offset by r1.
+            // The row range is clipped to the array height, and reads start at the clipped first
+            // row.
             int sizexi = Math.Min(r2, source.GetLength(0)) - Math.Max(r1, 0);
             sizeX = source.GetLength(1);
             int rc = 3;
@@ -327,7 +328,7 @@ namespace Pelmemex.IMC.ImageProcessing
                     y = 0;
                     while (y < sizeX)
                     {
-                        integralt += source[i + r1, y, ic];
+                        integralt += source[i + Math.Max(r1, 0), y, ic];
                         y++;
                     }
 
@@ -571,7 +572,8 @@ namespace Pelmemex.IMC.ImageProcessing
         }
 
         /// <summary>
-        /// Finds the per-plane maximum, starting from 0. If any of the first three planes has no
+        /// Finds the per-plane maximum, starting from 0, and returns a copy with each plane scaled
+        /// to 0..255 by it; data is left unchanged. If any of the first three planes has no
         /// positive value, it returns null.
         /// </summary>
         public float[,,] ScaleTo256(float[,,] data)
@@ -626,7 +628,7 @@ namespace Pelmemex.IMC.ImageProcessing
                     r = 0;
                     while (r < numColoumns)
                     {
-                        data[y, z, r] = (data[y, z, r] / maxRC[r]) * float.MaxValue;
+                        clone[y, z, r] = (data[y, z, r] / maxRC[r]) * 255;
                         r++;
                     }
                     z++;
@@ -634,8 +636,6 @@ namespace Pelmemex.IMC.ImageProcessing
 
                 y++;
             }
-            // The clone taken before scaling is what gets returned, while data itself is scaled in
-            // place.
             return clone;
         }
     }
