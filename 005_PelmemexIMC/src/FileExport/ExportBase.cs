@@ -119,11 +119,11 @@ namespace Pelmemex.IMC.FileExport
 
         /// <summary>
         /// Example: ID 7, description "Tumor" under "C:\out" gives "C:\out\ROI007_Tumor"; the
-        /// description is used as is here, but passed through ValidateFileName for the file name.
+        /// name is passed through ValidateFileName, as for the file name, so it stays one folder.
         /// </summary>
         private string GetExportSubFolderName(ROI roi, string folder)
         {
-            return $"{folder}\\{("ROI" + roi.ID.ToString().PadLeft(3, '0'))}_{roi.Description}";
+            return $"{folder}\\{Validation.ValidateFileName($"{("ROI" + roi.ID.ToString().PadLeft(3, '0'))}_{roi.Description}")}";
         }
 
         private string GetExportfilePathWithoutExtension(ROI roi, string subFolder)
@@ -161,7 +161,7 @@ namespace Pelmemex.IMC.FileExport
 
                 // A channel with an empty Label repeats its channel ID in the name, e.g.
                 // "63Cu_63Cu.ome.tiff".
-                string filename = $@"{GetExportSubFolderName(roi, Folder)}\{GetChannelIDforExport(channel.Channel)}_{(string.IsNullOrEmpty(channel.Label) ? GetChannelIDforExport(channel.Channel) : channel.Label)}{Extension}";
+                string filename = $@"{GetExportSubFolderName(roi, Folder)}\{Validation.ValidateFileName($"{GetChannelIDforExport(channel.Channel)}_{(string.IsNullOrEmpty(channel.Label) ? GetChannelIDforExport(channel.Channel) : channel.Label)}")}{Extension}";
 
                 // File types other than OmeTiffGray16 and OmeTiffGray32 write nothing.
                 switch (cfileType)

@@ -15,8 +15,8 @@ namespace Pelmemex.IMC.FileHandler
         private IEnumerable<Lazy<IFileHandlerStrategy, ITypedMetadata>> fileHandlingStrategies;
 
         /// <summary>
-        /// Picks the first strategy whose "Type" metadata contains the file's extension; returns
-        /// null for a null or empty name and throws when no strategy matches.
+        /// Picks the first strategy whose "Type" metadata is the file's extension, in any case;
+        /// returns null for a null or empty name and throws when no strategy matches.
         /// </summary>
         public IFileHandlerStrategy GetFileHandler(string filename)
         {
@@ -25,10 +25,9 @@ namespace Pelmemex.IMC.FileHandler
                 return null;
             }
 
-            // The match is a substring test on the metadata, and Path.GetExtension keeps the
-            // leading dot, so "file.mcd" looks for ".mcd". A name without an extension gives an
-            // empty string, which every metadata value contains.
-            var t = fileHandlingStrategies.Where(x => x.Metadata.Type.Contains(Path.GetExtension(filename))).Select(x => x.Value).FirstOrDefault();
+            // Path.GetExtension keeps the leading dot, so "file.MCD" matches ".mcd". A name without
+            // an extension gives an empty string, which matches no strategy.
+            var t = fileHandlingStrategies.Where(x => string.Equals(x.Metadata.Type, Path.GetExtension(filename), StringComparison.OrdinalIgnoreCase)).Select(x => x.Value).FirstOrDefault();
 
             if(t == null)
             {

@@ -86,7 +86,8 @@ namespace Pelmemex.IMC.FileHandler
 
         /// <summary>
         /// Writes the schemas to the current file, then copies that file to the target name with
-        /// the extension forced to ".mcd". An empty target does nothing.
+        /// the extension forced to ".mcd", replacing a file already there. An empty target does
+        /// nothing.
         /// </summary>
         public void Save(string filename = "")
         {
@@ -99,19 +100,26 @@ namespace Pelmemex.IMC.FileHandler
             this.Save(this.mcdSchemas);
 
             var originalFilename = this.Filename;
+            string targetFilename;
 
             if (Path.GetExtension(filename) != ".mcd")
             {
-                this.Filename = Path.ChangeExtension(filename, ".mcd");
+                targetFilename = Path.ChangeExtension(filename, ".mcd");
             }
             else
             {
-                this.Filename = filename;
+                targetFilename = filename;
             }
 
-            // File.Copy without overwrite throws if the target exists. Filename already points at
-            // the target by then, so later saves and reads use the copy.
-            File.Copy(originalFilename, this.Filename);
+            // The save dialog has already asked before an existing file is replaced; the current
+            // file itself needs no copy. Filename points at the target only once it holds the copy,
+            // so later saves and reads use it.
+            if (!string.Equals(Path.GetFullPath(originalFilename), Path.GetFullPath(targetFilename), StringComparison.OrdinalIgnoreCase))
+            {
+                File.Copy(originalFilename, targetFilename, true);
+            }
+
+            this.Filename = targetFilename;
         }
 
         private long GetFileLength()

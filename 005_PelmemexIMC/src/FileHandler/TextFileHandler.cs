@@ -26,14 +26,14 @@ namespace Pelmemex.IMC.FileHandler
         public string Filename { get; private set; }
 
         /// <summary>
-        /// Deletes the generated .mcd file only while it is still in the temp directory. A copy
-        /// saved elsewhere is kept.
+        /// Deletes the generated .mcd file in the temp directory, which the base class still names
+        /// after a save. A copy saved elsewhere is kept.
         /// </summary>
         public void Dispose()
         {
-            if (File.Exists(this.Filename) && Path.GetDirectoryName(Path.GetTempPath()) == Path.GetDirectoryName(this.Filename))
+            if (File.Exists(base.Filename) && Path.GetDirectoryName(Path.GetTempPath()) == Path.GetDirectoryName(base.Filename))
             {
-                File.Delete(this.Filename);
+                File.Delete(base.Filename);
             }
         }
 
@@ -48,8 +48,8 @@ namespace Pelmemex.IMC.FileHandler
         }
 
         /// <summary>
-        /// Converts the text export into a temp .mcd file named "&lt;name&gt;_&lt;0-999&gt;.mcd".
-        /// Two loads of the same file can draw the same number.
+        /// Converts the text export into a temp .mcd file named "&lt;name&gt;_&lt;guid&gt;.mcd", so
+        /// each load gets a file of its own.
         /// </summary>
         public void Load(string filename)
         {
@@ -59,8 +59,7 @@ namespace Pelmemex.IMC.FileHandler
             }
 
             this.txtFilename = filename;
-            var rand = new Random();
-            this.Filename = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(this.txtFilename) + "_" + rand.Next(0, 1000) + ".mcd");
+            this.Filename = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(this.txtFilename) + "_" + Guid.NewGuid().ToString("N") + ".mcd");
             this.ReadData();
         }
 
@@ -79,17 +78,25 @@ namespace Pelmemex.IMC.FileHandler
             this.Save(this.mcdAccess.Schemas);
 
             var originalFilename = this.Filename;
+            string targetFilename;
 
             if (Path.GetExtension(filename) != ".mcd")
             {
-                this.Filename = Path.ChangeExtension(filename, ".mcd");
+                targetFilename = Path.ChangeExtension(filename, ".mcd");
             }
             else
             {
-                this.Filename = filename;
+                targetFilename = filename;
             }
 
-            File.Copy(originalFilename, this.Filename);
+            // The save dialog has already asked before an existing file is replaced; the current
+            // file itself needs no copy. Filename moves to the target only once it holds the copy.
+            if (!string.Equals(Path.GetFullPath(originalFilename), Path.GetFullPath(targetFilename), StringComparison.OrdinalIgnoreCase))
+            {
+                File.Copy(originalFilename, targetFilename, true);
+            }
+
+            this.Filename = targetFilename;
         }
 
         /// <summary>

@@ -18,8 +18,8 @@ namespace Pelmemex.IMC.Tools
         public void CalculateColorHistogram( WriteableBitmap bitmap, int colorDepth )
         {
             double maxBlue, maxGreen, maxRed;
-            // The channel indexes follow BGRA byte order, where 2 is red's neighbour blue... index
-            // 0 is fed to the red histogram and 2 to the blue.
+            // The merged bitmap is Rgb48, whose samples run red, green, blue, so sample 0 is fed
+            // to the red histogram and sample 2 to the blue.
             var    pBlue = ImageProcessing.ConvertToDoubles( bitmap, 2, out maxBlue );
             var    pGrn  = ImageProcessing.ConvertToDoubles( bitmap, 1, out maxGreen );
             var    pRed  = ImageProcessing.ConvertToDoubles( bitmap, 0, out maxRed );

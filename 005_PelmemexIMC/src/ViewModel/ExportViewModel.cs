@@ -159,9 +159,10 @@ namespace Pelmemex.IMC.ViewModel
 				if (string.IsNullOrEmpty(path)) return;
 
 				Export.Folder = Path.GetDirectoryName(path);
-				// The path is stripped twice so a name such as "scan.ome.tiff" loses both suffixes
-				// and becomes "scan"; a single-suffix name is unchanged by the second pass.
-				Export.Filename = Path.GetFileNameWithoutExtension(Path.GetFileNameWithoutExtension(path));
+				// The strategy's whole extension is stripped, so "scan.ome.tiff" becomes "scan" and
+				// "scan.v2.txt" keeps "scan.v2"; a name without it loses its last suffix only.
+				var name = Path.GetFileName(path);
+				Export.Filename = name.EndsWith(Export.Strategy.Extension, StringComparison.OrdinalIgnoreCase) ? name.Substring(0, name.Length - Export.Strategy.Extension.Length) : Path.GetFileNameWithoutExtension(path);
 			}
 			catch (Exception) { }
 		}
