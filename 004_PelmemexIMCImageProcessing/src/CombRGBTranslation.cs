@@ -56,9 +56,10 @@ namespace Pelmemex.IMC.ImageProcessing
             }
             catch
             {
-                // Any failure, including cancellation, discards the whole merged result. The
-                // exception is swallowed.
+                // Any failure, including cancellation, discards the whole merged result and
+                // reaches the caller.
                 channel.ROI.MergedData = null;
+                throw;
             }
             finally
             {

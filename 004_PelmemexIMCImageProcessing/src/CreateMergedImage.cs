@@ -32,9 +32,10 @@ namespace Pelmemex.IMC.ImageProcessing
             }
             catch
             {
-                // On failure the merged data is dropped, no bitmap is set, and the exception is
-                // swallowed.
+                // On failure the merged data is dropped, no bitmap is set, and the exception
+                // reaches the caller.
                 channel.ROI.MergedData = null;
+                throw;
             }
         }
     }

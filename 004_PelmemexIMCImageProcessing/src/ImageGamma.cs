@@ -60,9 +60,9 @@ namespace Pelmemex.IMC.ImageProcessing
             }
             catch
             {
-                // Any failure, including cancellation, is swallowed and leaves BGR null for the
-                // later steps.
+                // Any failure, including cancellation, leaves BGR null and reaches the caller.
                 channel.Page.BGR = null;
+                throw;
             }
         }
     }

@@ -58,8 +58,9 @@ namespace Pelmemex.IMC.ImageProcessing
             }
             catch
             {
-                // Any failure is swallowed and leaves BGR null.
+                // Any failure, including cancellation, leaves BGR null and reaches the caller.
                 channel.Page.BGR = null;
+                throw;
             }
         }
     }

@@ -84,7 +84,8 @@ namespace Pelmemex.IMC.ImageProcessing
                 using (var tiffStream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     // OnLoad decodes every frame before the stream closes, so the frames stay
-                    // usable after the using block. Any read failure results in an empty list.
+                    // usable after the using block. A missing file results in an empty list; any
+                    // other read failure reaches the caller.
                     var decoder = new TiffBitmapDecoder(tiffStream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
 
                     foreach (var page in decoder.Frames)
@@ -93,7 +94,7 @@ namespace Pelmemex.IMC.ImageProcessing
                     }
                 }
             }
-            catch (Exception ex)
+            catch (FileNotFoundException)
             {
             }
 
@@ -117,9 +118,8 @@ namespace Pelmemex.IMC.ImageProcessing
             // Every edit rewrites the whole file. All pages are decoded into memory first, so the
             // file can then be reopened with Create and overwritten.
             var pages = GetPagesInTiff(filename);
-            // pageNum must be below the current page count, or the list throws. A missing or
-            // unreadable file gives an empty list, so only AddPageToTiff and InsertPageAt at 0 can
-            // succeed on it.
+            // pageNum must be below the current page count, or the list throws. A missing file
+            // gives an empty list, so only AddPageToTiff and InsertPageAt at 0 can succeed on it.
             pages[pageNum] = page;
 
             SavePagesToTiff(filename, pages);
@@ -755,12 +755,12 @@ namespace Pelmemex.IMC.ImageProcessing
 
                 var pointer = (ushort*)(void*)bitmap.BackBuffer;
 
-                // The whole buffer is scanned as one flat run of width * height * 3 samples, which
-                // assumes the stride has no row padding. Rgb48 rows are 6 * width bytes, a
-                // multiple of 2, so here the flat count matches.
+                // The width * height * 3 samples are counted flat, but each one is read from its
+                // own row, because Rgb48 rows of 6 * width bytes are padded to a 4-byte stride
+                // when the width is odd.
                 for (int i = 0; i < length; i++)
                 {
-                    var pixelV = pointer[i];
+                    var pixelV = pointer[(i / (width * 3)) * (bitmap.BackBufferStride / 2) + i % (width * 3)];
                     if (pixelV > maxValue)
                     {
                         maxValue = pixelV;
@@ -793,11 +793,11 @@ namespace Pelmemex.IMC.ImageProcessing
 
                 var pointer = (byte*)(void*)bitmap.BackBuffer;
 
-                // Rgb24 rows are 3 * width bytes, so a width not divisible by 4 may give padded
-                // rows. The flat count of width * height * 3 then does not follow the row layout.
+                // Rgb24 rows are 3 * width bytes, so a width not divisible by 4 gives padded
+                // rows. Each of the width * height * 3 samples is read from its own row.
                 for (int i = 0; i < length; i++)
                 {
-                    var pixelV = pointer[i];
+                    var pixelV = pointer[(i / (width * 3)) * bitmap.BackBufferStride + i % (width * 3)];
                     if (pixelV > maxValue)
                     {
                         maxValue = pixelV;
@@ -1107,9 +1107,9 @@ namespace Pelmemex.IMC.ImageProcessing
         public BGR GetImageValue(WriteableBitmap bitmap, int x, int y)
         {
             var color = new BGR();
-            // The check allows x equal to PixelWidth and y equal to PixelHeight, which is one past
-            // the last pixel.
-            if (bitmap == null || x > bitmap.PixelWidth || y > bitmap.PixelHeight || x < 0 || y < 0)
+            // A point outside the bitmap, including x equal to PixelWidth or y equal to
+            // PixelHeight, gives an empty value.
+            if (bitmap == null || x >= bitmap.PixelWidth || y >= bitmap.PixelHeight || x < 0 || y < 0)
                 return color;
 
             unsafe

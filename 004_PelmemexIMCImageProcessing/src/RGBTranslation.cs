@@ -70,9 +70,9 @@ namespace Pelmemex.IMC.ImageProcessing
                         v = channel.Page.RawData[y][x];
                         v = Math.Max(minG, Math.Min(v, maxG));
                         v = (float)Math.Pow((double)v, (double)gamma);
-                        // If I_MinQ equals I_MaxQ, this divides by zero. 0/0 is NaN, which fails
-                        // both tests below, so the pixel becomes NaN.
-                        v = (v - min) / (max - min);
+                        // If I_MinQ is not below I_MaxQ, the range is empty and the pixel becomes
+                        // black rather than NaN.
+                        v = (max > min) ? (v - min) / (max - min) : 0.0f;
 
                         // Values at or below the threshold become black, and values at or above it
                         // take the full channel level, bypassing the Cch_Max ramp.
@@ -101,8 +101,9 @@ namespace Pelmemex.IMC.ImageProcessing
             }
             catch
             {
-                // Any failure, including cancellation, is swallowed and leaves BGR null.
+                // Any failure, including cancellation, leaves BGR null and reaches the caller.
                 channel.Page.BGR = null;
+                throw;
             }
         }
     }
