@@ -1,6 +1,9 @@
+using System.Collections;
 using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using Pelmemex.IMC.Data;
 using Xunit;
 
@@ -43,6 +46,37 @@ namespace Pelmemex.IMC.Tests
                 File.Delete(binary);
                 File.Delete(xml);
             }
+        }
+
+        [Fact]
+        public void LoadBinaryRefusesForeignAndTruncatedData()
+        {
+            var file = Path.GetTempFileName();
+            try
+            {
+                using (var fs = File.Create(file))
+                {
+                    new BinaryFormatter().Serialize(fs, new Hashtable());
+                }
+                Assert.Throws<SerializationException>(() => ComposeDAL().LoadBinary(file));
+
+                var bytes = new SettingsDataObject().ConvertToByteArray();
+                File.WriteAllBytes(file, bytes.Take(bytes.Length / 2).ToArray());
+                Assert.Throws<SerializationException>(() => ComposeDAL().LoadBinary(file));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void SaveBinaryWithNoFilenameKeepsChanges()
+        {
+            var dal = ComposeDAL();
+            dal.GetSettings().First().PixelSize = 0.5;
+            dal.SaveBinary();
+            Assert.True(dal.HasChanges());
         }
     }
 }

@@ -244,7 +244,9 @@ namespace Pelmemex.IMC.Data
 
         public ImageDataObject(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
         {
-            PanoramaList = (ObservableCollection<PanoramaData>)info.GetValue("props", typeof(List<PanoramaData>));
+            PanoramaList = (ObservableCollection<PanoramaData>)info.GetValue("props", typeof(ObservableCollection<PanoramaData>));
+            pagesList = new ObservableCollection<PageData>();
+            Regions = new ObservableCollection<Region>();
         }
 
         #endregion Constructors
@@ -418,9 +420,9 @@ namespace Pelmemex.IMC.Data
         {
             get
             {
-                bool result = false;
+                bool result = true;
                 // Reading counts as finished once Position reaches AcqDataEndOffset. With either
-                // offset at 0 or below, this reports false.
+                // offset at 0 or below, there is nothing to read and this reports true.
                 if (Channel.ROI.AcqDataStartOffset > 0 && Channel.ROI.AcqDataEndOffset > 0)
                 {
                     result = Channel.ROI.AcqDataEndOffset <= mcdAcqDataReader.Position;

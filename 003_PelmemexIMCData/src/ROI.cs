@@ -241,8 +241,8 @@ namespace Pelmemex.IMC.Data
                 try
                 {
                     // When the merged data is cleared, the bitmap is frozen and dropped. Any
-                    // exception from Freeze (for example, from the wrong thread) is swallowed so
-                    // that clearing the data still succeeds.
+                    // exception from Freeze (for example, from the wrong thread) is swallowed and
+                    // the bitmap is still dropped, so that clearing the data still succeeds.
                     if (mergedResults == null && MergedBitmap != null)
                     {
                         MergedBitmap.Freeze();
@@ -251,6 +251,7 @@ namespace Pelmemex.IMC.Data
                 }
                 catch (Exception)
                 {
+                    MergedBitmap = null;
                 }
             }
         }

@@ -96,12 +96,12 @@ namespace Pelmemex.IMC.Data
 
         public void SaveBinary(string filename)
         {
-            if (string.IsNullOrEmpty(filename) && !HasChanges())
+            if (string.IsNullOrEmpty(filename))
             {
                 return;
             }
             var datasetBytes = ConvertToByteArray();
-            using (var fs = new FileStream(filename, FileMode.OpenOrCreate, FileAccess.Write))
+            using (var fs = new FileStream(filename, FileMode.Create, FileAccess.Write))
             {
                 fs.Write(datasetBytes, 0, datasetBytes.Length);
             }

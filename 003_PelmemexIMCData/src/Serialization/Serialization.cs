@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Xml;
 using System.Xml.Serialization;
@@ -12,16 +16,10 @@ namespace Pelmemex.IMC.Data.Serialization
         public static object ConvertByteArrayToDataset(byte[] array)
         {
             var obj = new object();
-            try
+            using (var strm = new MemoryStream(array))
             {
-                using (var strm = new MemoryStream(array))
-                {
-                    var formatter = new BinaryFormatter();
-                    obj = formatter.Deserialize(strm);
-                }
-            }
-            catch (Exception)
-            {
+                var formatter = new BinaryFormatter { Binder = new SettingsBinder() };
+                obj = formatter.Deserialize(strm);
             }
             return obj;
         }
@@ -52,9 +50,32 @@ namespace Pelmemex.IMC.Data.Serialization
         public static void SerializeToXml(object obj, string filename)
         {
             var xdsx = new XmlSerializer(obj.GetType());
-            var stream = File.Create(filename);
-            xdsx.Serialize(stream, obj);
-            stream.Close();
+            using (var stream = File.Create(filename))
+            {
+                xdsx.Serialize(stream, obj);
+            }
+        }
+
+        /// <summary>
+        /// Admits only the types that ConvertDataSetToByteArray writes for the settings list.
+        /// </summary>
+        private sealed class SettingsBinder : SerializationBinder
+        {
+            private static readonly Type[] Allowed =
+            {
+                typeof(ObservableCollection<SettingsData>),
+                typeof(ObservableCollection<>).GetNestedType("SimpleMonitor", BindingFlags.NonPublic).MakeGenericType(typeof(SettingsData)),
+                typeof(List<SettingsData>),
+                typeof(SettingsData),
+            };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = Type.GetType(typeName + ", " + assemblyName);
+                if (!Allowed.Contains(type))
+                    throw new SerializationException("Unexpected type in settings data: " + typeName);
+                return type;
+            }
         }
     }
 }

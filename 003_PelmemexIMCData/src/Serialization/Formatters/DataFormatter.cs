@@ -17,7 +17,9 @@ namespace Pelmemex.IMC.Data.Serialization.Formatters
 		public object Deserialize(Stream serializationStream)
 		{
 			var buf = new Byte[(long)Context.Context];
-			serializationStream.Read(buf, 0, buf.Length);
+			int read = 0, n;
+			while (read < buf.Length && (n = serializationStream.Read(buf, read, buf.Length - read)) > 0)
+				read += n;
 
 			return new DataFormatter {Bytes = buf};
 		}
@@ -61,7 +63,9 @@ namespace Pelmemex.IMC.Data.Serialization.Formatters
 		public object Deserialize(Stream serializationStream)
 		{
 			var buf = new Byte[(int)Context.Context];
-			serializationStream.Read(buf, 0, buf.Length);
+			int read = 0, n;
+			while (read < buf.Length && (n = serializationStream.Read(buf, read, buf.Length - read)) > 0)
+				read += n;
 
 			var df = new DataFormatter { Bytes = buf };
 			return df.Floats.Take(buf.Length / 4).ToArray();
