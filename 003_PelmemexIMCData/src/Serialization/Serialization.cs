@@ -16,10 +16,17 @@ namespace Pelmemex.IMC.Data.Serialization
         public static object ConvertByteArrayToDataset(byte[] array)
         {
             var obj = new object();
-            using (var strm = new MemoryStream(array))
+            try
             {
-                var formatter = new BinaryFormatter { Binder = new SettingsBinder() };
-                obj = formatter.Deserialize(strm);
+                using (var strm = new MemoryStream(array))
+                {
+                    var formatter = new BinaryFormatter { Binder = new SettingsBinder() };
+                    obj = formatter.Deserialize(strm);
+                }
+            }
+            catch (Exception)
+            {
+                throw;
             }
             return obj;
         }
