@@ -1,10 +1,13 @@
 using System;
+using System.Collections;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System.Data;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using CytofShared;
 using Pelmemex.IMC.Contracts.Interfaces;
 using Xunit;
@@ -104,6 +107,48 @@ namespace Pelmemex.IMC.Tests
         }
 
         [Fact]
+        public void SaveAsOverwritesAnExistingFile()
+        {
+            var original = Path.Combine(this.folder, "original.mcd");
+            var copy = Path.Combine(this.folder, "copy.mcd");
+            File.WriteAllText(copy, "older");
+            var handler = new MCDFileHandler();
+            handler.Create(original);
+
+            handler.SaveAs(copy, NewSchemas());
+
+            Assert.Single(new MCDFileHandler().Read(copy).InternalSchema.Acquisition);
+        }
+
+        private static void AppendHashtable(string file)
+        {
+            using (var stream = new FileStream(file, FileMode.Append))
+            {
+                new BinaryFormatter().Serialize(stream, new Hashtable());
+            }
+        }
+
+        [Fact]
+        public void ContainerRefusesATypeItNeverWritesInImageBackupSchemaOrHeader()
+        {
+            var file = Path.Combine(this.folder, "cut.mcd");
+            var handler = new MCDFileHandler();
+            handler.Create(file);
+            handler.Truncate();
+            var start = handler.WriteOffset;
+            AppendHashtable(file);
+
+            // Offset 0, the header, still reads as no image.
+            Assert.Null(handler.ReadImage(0, start));
+            Assert.Throws<SerializationException>(() => handler.ReadImage(start, handler.WriteOffset));
+            AppendHashtable(Path.Combine(this.folder, "cut.schema"));
+            Assert.IsType<SerializationException>(Assert.Throws<Exception>(() => new MCDFileHandler().Read(file)).InnerException);
+            var header = Path.Combine(this.folder, "header.mcd");
+            AppendHashtable(header);
+            Assert.IsType<SerializationException>(Assert.Throws<Exception>(() => new MCDFileHandler().Read(header)).InnerException);
+        }
+
+        [Fact]
         public void ReadRepairsAMissingSchemaFooterFromTheBackup()
         {
             var file = Path.Combine(this.folder, "cut.mcd");
@@ -148,6 +193,17 @@ namespace Pelmemex.IMC.Tests
         }
 
         [Fact]
+        public void EditingTheRegionOrOrderOfAnAcquisitionOrPointKeepsTheMirrorHandlersQuiet()
+        {
+            var schemas = NewSchemas();
+            var point = schemas.NewROIPointRow;
+            Add(schemas.InternalSchema.AcquisitionROI.Single(), point);
+
+            Assert.Null(Record.Exception(() => schemas.InternalSchema.Acquisition.Single().OrderNumber = 1));
+            Assert.Null(Record.Exception(() => point.OrderNumber = 1));
+        }
+
+        [Fact]
         public void ReOrderChannelsNumbersByMass()
         {
             var schemas = NewSchemas();
@@ -169,12 +225,15 @@ namespace Pelmemex.IMC.Tests
                 row.ID = id;
                 row.Description = "Slide " + id;
                 row.IsDefault = id == 1;
+                // Slide 2 has an ImageFile of its own, slide 1 none.
+                row.ImageFile = id == 2 ? string.Empty : null;
                 library.Slide.Rows.Add(row);
             }
 
             library.WriteXml(file, XmlWriteMode.IgnoreSchema);
 
             var slides = ComposeSlides(file);
+            slides.CancelIMCSlidesChanges();
             Assert.All(slides.Slides, x => Assert.Equal(string.Empty, x.ImageFile));
             slides.Slides.Single(x => x.ID == 2).IsDefault = true;
             Assert.Equal(2, slides.GetDefaultSlide().ID);
@@ -208,6 +267,7 @@ namespace Pelmemex.IMC.Tests
             var factory = container.GetExportedValue<FileHandlerFactory>();
 
             Assert.IsType<MCDFileHandler>(factory.GetFileHandler("scan.mcd"));
+            Assert.IsType<MCDFileHandler>(factory.GetFileHandler("SCAN.MCD"));
             Assert.Empty(messages.Messages);
             Assert.Null(factory.GetFileHandler("scan.png"));
             Assert.Equal("Could not recognize the file scan.png", messages.Messages.Single());

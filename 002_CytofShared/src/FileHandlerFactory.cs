@@ -28,7 +28,7 @@ namespace CytofShared
             IIMCFileHandlingStrategy handler =
                 fileHandlingStrategies.Where(
                     x =>
-                        x.Metadata.Type.Contains(System.IO.Path.GetExtension(filename)))
+                        x.Metadata.Type.IndexOf(System.IO.Path.GetExtension(filename), StringComparison.OrdinalIgnoreCase) >= 0)
                     .Select(x => x.Value)
                     .FirstOrDefault();
             if (handler == null)
@@ -116,7 +116,7 @@ namespace CytofShared
             this.Save(schemas);
             if (this.Filename.Equals(filename))
                 return;
-            System.IO.File.Copy(this.Filename, filename);
+            System.IO.File.Copy(this.Filename, filename, true);
             this.Filename = filename;
             schemas.InternalSchema.Slide.ToList().ForEach(x => { x.Filename = filename; });
             this.Save(schemas);

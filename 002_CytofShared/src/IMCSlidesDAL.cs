@@ -55,9 +55,10 @@ namespace CytofShared
                 imcSlides.Slide.ColumnChanged += new System.Data.DataColumnChangeEventHandler(this.Slide_ColumnChanged);
 
                 // Replaces null ImageFile values with empty strings, so code reading ImageFile
-                // never hits the typed row's null exception. These edits are pending changes until
-                // saved or rejected.
+                // never hits the typed row's null exception. The loaded rows and these edits are
+                // then accepted, so a cancel neither drops the slides nor brings the nulls back.
                 imcSlides.Slide.Where(x => x.IsImageFileNull()).ToList().ForEach(x => x.ImageFile = string.Empty);
+                imcSlides.AcceptChanges();
 
                 this.Filename = filename;
             }
@@ -72,10 +73,6 @@ namespace CytofShared
 
             try
             {
-                // Changes are accepted before the write, so if writing fails they stay accepted
-                // and a later cancel cannot undo them.
-                imcSlides.AcceptChanges();
-
                 using (var fs = new FileStream(Filename, FileMode.Create))
                 {
                     using (var writer = new XmlTextWriter(fs, Encoding.Unicode))
@@ -89,6 +86,10 @@ namespace CytofShared
 
                     fs.Close();
                 }
+
+                // Changes are accepted only once written, so if writing fails they stay pending
+                // and a later cancel can still undo them.
+                imcSlides.AcceptChanges();
             }
             catch (Exception ex)
             {

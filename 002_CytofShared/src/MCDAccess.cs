@@ -140,10 +140,9 @@ namespace CytofShared
         {
             ExtendedSlide rec = Slides.CurrentItem as ExtendedSlide;
 
-            // Unlike the other handlers, this one also clears the selection when no slide was
-            // selected before. So moving the slide view never selects a slide starting from
-            // nothing. Only SetSlide and Initialize set it.
-            if (SelectedSlideRow == null || SelectedSlideRow.RowState == DataRowState.Detached || rec == null || rec.SlideRow.RowState == DataRowState.Detached)
+            // Like the other handlers, a removed selection, no current item or a detached one
+            // clears the selection, so Initialize selects the first slide by moving the view.
+            if ((SelectedSlideRow != null && SelectedSlideRow.RowState == DataRowState.Detached) || rec == null || rec.SlideRow.RowState == DataRowState.Detached)
             {
                 SelectedSlideRow = null;
             }
@@ -697,6 +696,7 @@ namespace CytofShared
                 APanoramaRow.CopyFrom(selectedPanoramaRow);
                 try
                 {
+                    AcquisitionROIs.Refresh();
                     Acquisitions.Refresh();
                 }
                 catch (Exception)

@@ -3,6 +3,7 @@
 using System.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
+using CytofShared.Formatters;
 using Pelmemex.Shared.ComponentModel;
 
 #endregion
@@ -16,6 +17,8 @@ namespace CytofShared
         public MCDDataFormatter()
         {
             Context = new StreamingContext(StreamingContextStates.File);
+            // The container writes only its header through this formatter.
+            Binder = new AllowedTypesBinder(typeof(MCDHeader));
         }
 
         #endregion
@@ -32,7 +35,7 @@ namespace CytofShared
 
         public object Deserialize(Stream serializationStream)
         {
-            var binaryFormatter = new BinaryFormatter(null, Context);
+            var binaryFormatter = new BinaryFormatter(SurrogateSelector, Context) { Binder = Binder };
             var graph = binaryFormatter.Deserialize(serializationStream);
             return graph;
         }
@@ -45,7 +48,7 @@ namespace CytofShared
         {
             if (graph == null)
                 return;
-            var binaryFormatter = new BinaryFormatter(null, Context);
+            var binaryFormatter = new BinaryFormatter(SurrogateSelector, Context) { Binder = Binder };
             binaryFormatter.Serialize(serializationStream, graph);
         }
 

@@ -544,7 +544,7 @@ namespace CytofShared
                     // is found by ROI and order number instead of by ID.
                     var acqRow = PublicSchema.Acquisition.FirstOrDefault(x => x.ROIID == e.Row.AcquisitionROIID && x.OrderNumber == e.Row.OrderNumber);
                     RaisePropertyChanged("Acquisitions", "Row");
-                    acqRow.CopyFrom(e.Row);
+                    acqRow?.CopyFrom(e.Row);
                     break;
 
                 // The public ROI with the same ROIID must already exist, or SetParentRow receives
@@ -665,7 +665,7 @@ namespace CytofShared
             {
                 case DataRowAction.Change:
                     var rowToUpdate = PublicSchema.ROIPoint.FirstOrDefault(x => x.ROIID == e.Row.AcquisitionROIID && x.OrderNumber == e.Row.OrderNumber);
-                    rowToUpdate.CopyFrom(e.Row);
+                    rowToUpdate?.CopyFrom(e.Row);
                     break;
 
                 case DataRowAction.Add:

@@ -22,7 +22,8 @@ namespace CytofShared.Formatters
 
         public object Deserialize(Stream serializationStream)
         {
-            var b = new BinaryFormatter();
+            // An image offset of 0 means none; the header found there reads as no image.
+            var b = new BinaryFormatter { Binder = new AllowedTypesBinder(typeof(Bitmap), typeof(MCDHeader)) };
             return b.Deserialize(serializationStream);
         }
 

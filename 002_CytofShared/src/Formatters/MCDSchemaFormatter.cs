@@ -22,7 +22,8 @@ namespace CytofShared.Formatters
 
         public object Deserialize(Stream serializationStream)
         {
-            var b = new BinaryFormatter();
+            // A record set carries its remoting version as a System.Version.
+            var b = new BinaryFormatter { Binder = new AllowedTypesBinder(typeof(MCDSchemas), typeof(MCDSchema), typeof(MCDPublic), typeof(System.Version)) };
             return b.Deserialize(serializationStream);
         }
 
