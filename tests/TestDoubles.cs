@@ -2,6 +2,9 @@ using System.Collections.Generic;
 using Pelmemex.IMC.Contracts.Enums;
 using Pelmemex.IMC.Contracts.Interfaces;
 
+// Mono's MEF can fail to build a metadata view proxy when two test classes compose at once.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Pelmemex.IMC.Tests
 {
     /// <summary>
