@@ -28,7 +28,7 @@ namespace CytofShared
             IIMCFileHandlingStrategy handler =
                 fileHandlingStrategies.Where(
                     x =>
-                        x.Metadata.Type.IndexOf(System.IO.Path.GetExtension(filename), StringComparison.OrdinalIgnoreCase) >= 0)
+                        string.Equals(x.Metadata.Type, System.IO.Path.GetExtension(filename), StringComparison.OrdinalIgnoreCase))
                     .Select(x => x.Value)
                     .FirstOrDefault();
             if (handler == null)
