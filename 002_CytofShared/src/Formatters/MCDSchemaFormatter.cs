@@ -2,6 +2,7 @@ using CytofShared;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Runtime.Serialization;
+using Pelmemex.Shared.ComponentModel;
 
 namespace CytofShared.Formatters
 {

@@ -4,10 +4,10 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Xml;
 using System.Xml.Serialization;
+using Pelmemex.Shared.ComponentModel;
 
 namespace Pelmemex.IMC.Data.Serialization
 {
@@ -20,7 +20,12 @@ namespace Pelmemex.IMC.Data.Serialization
             {
                 using (var strm = new MemoryStream(array))
                 {
-                    var formatter = new BinaryFormatter { Binder = new SettingsBinder() };
+                    // Only the types that ConvertDataSetToByteArray writes for the settings list
+                    // are read.
+                    var formatter = new BinaryFormatter
+                    {
+                        Binder = new AllowedTypesBinder(typeof(ObservableCollection<SettingsData>), typeof(ObservableCollection<>).GetNestedType("SimpleMonitor", BindingFlags.NonPublic).MakeGenericType(typeof(SettingsData)), typeof(List<SettingsData>), typeof(SettingsData))
+                    };
                     obj = formatter.Deserialize(strm);
                 }
             }
@@ -60,28 +65,6 @@ namespace Pelmemex.IMC.Data.Serialization
             using (var stream = File.Create(filename))
             {
                 xdsx.Serialize(stream, obj);
-            }
-        }
-
-        /// <summary>
-        /// Admits only the types that ConvertDataSetToByteArray writes for the settings list.
-        /// </summary>
-        private sealed class SettingsBinder : SerializationBinder
-        {
-            private static readonly Type[] Allowed =
-            {
-                typeof(ObservableCollection<SettingsData>),
-                typeof(ObservableCollection<>).GetNestedType("SimpleMonitor", BindingFlags.NonPublic).MakeGenericType(typeof(SettingsData)),
-                typeof(List<SettingsData>),
-                typeof(SettingsData),
-            };
-
-            public override Type BindToType(string assemblyName, string typeName)
-            {
-                var type = Type.GetType(typeName + ", " + assemblyName);
-                if (!Allowed.Contains(type))
-                    throw new SerializationException("Unexpected type in settings data: " + typeName);
-                return type;
             }
         }
     }

@@ -2,11 +2,11 @@ using System;
 using System.Linq;
 using System.Runtime.Serialization;
 
-namespace CytofShared.Formatters
+namespace Pelmemex.Shared.ComponentModel
 {
     /// <summary>
-    /// Lets a binary formatter read only the given types, matched by full name whatever assembly
-    /// version wrote them, and refuses any other type in the stream.
+    /// Lets a binary formatter read only the given types, as the names in the stream resolve, and
+    /// refuses any other type in the stream.
     /// </summary>
     public class AllowedTypesBinder : SerializationBinder
     {
@@ -19,8 +19,8 @@ namespace CytofShared.Formatters
 
         public override Type BindToType(string assemblyName, string typeName)
         {
-            var type = this.allowedTypes.FirstOrDefault(x => x.FullName == typeName);
-            if (type == null)
+            var type = Type.GetType(typeName + ", " + assemblyName);
+            if (!this.allowedTypes.Contains(type))
                 throw new SerializationException("The file holds an unexpected type " + typeName);
             return type;
         }
