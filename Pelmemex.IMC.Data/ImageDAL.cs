@@ -358,9 +358,9 @@ namespace Pelmemex.IMC.Data
             var roiData = ROIList.LastOrDefault();
             if (roiData == null)
                 return;
-            var rowChannels = new ROIChannel(roiData, channelName, channelLabel, channelOrder, type);
-            PagesList.Add(rowChannels.Page);
-            roiData.Add(rowChannels);
+            var channel = new ROIChannel(roiData, channelName, channelLabel, channelOrder, type);
+            PagesList.Add(channel.Page);
+            roiData.Add(channel);
         }
 
         internal bool HasChanges()
@@ -512,12 +512,12 @@ namespace Pelmemex.IMC.Data
             // channels gives 10 * 100 * 8 * 4 = 32000 bytes.
             long size = 10 * Channel.ROI.MaxX * (Channel.ROI.ChannelsList.Count() + 3) * sizeof(float);
 
-            var remainindSizeInBytes = Channel.ROI.AcqDataEndOffset - mcdAcqDataReader.Position;
+            var remainingSizeInBytes = Channel.ROI.AcqDataEndOffset - mcdAcqDataReader.Position;
             // Once Position has passed the end offset this clamps the result to zero, so a
             // negative size is never requested.
-            if (remainindSizeInBytes < 0) remainindSizeInBytes = 0;
+            if (remainingSizeInBytes < 0) remainingSizeInBytes = 0;
 
-            return Math.Min(size, remainindSizeInBytes);
+            return Math.Min(size, remainingSizeInBytes);
         }
 
         private void Read(string filename, int width, int height, int order, int columnsCount)
@@ -739,8 +739,8 @@ namespace Pelmemex.IMC.Data
         public override string ToString()
         {
             // Aggregate without a seed throws when ROIStatsList is empty.
-            var x = ROIStatsList.Select(x1 => x1.Channel.ChannelID).Aggregate((a, b) => $"{a}\n{b}");
-            return $"Region ID: {RegionID}\n{x}";
+            var channelIDs = ROIStatsList.Select(x => x.Channel.ChannelID).Aggregate((a, b) => $"{a}\n{b}");
+            return $"Region ID: {RegionID}\n{channelIDs}";
         }
 
         private List<System.Windows.Point> GetPoints()

@@ -320,7 +320,7 @@ namespace Pelmemex.IMC.Data
             // 3 covers the X, Y and Z columns. For example, 40 signal channels make 43 floats (172
             // bytes) per record.
             int columnsCount = ChannelsList.Count() + 3;
-            int numberOfFloatsToRead = MaxX;
+            int numberOfPointsToRead = MaxX;
 
             // Integer division drops any trailing partial record. An empty or inverted range
             // yields no rows.
@@ -330,12 +330,12 @@ namespace Pelmemex.IMC.Data
             {
                 // The last batch is shortened to the remaining records. MaxX must be positive or
                 // the loop never advances.
-                long currentNumberOfFloatsToRead = Math.Min(numberOfFloatsToRead, totalNumberOfPoints - pointer);
-                serializer.Size = currentNumberOfFloatsToRead * columnsCount * 4;
+                long currentNumberOfPointsToRead = Math.Min(numberOfPointsToRead, totalNumberOfPoints - pointer);
+                serializer.Size = currentNumberOfPointsToRead * columnsCount * 4;
                 serializer.ReadOffset = AcqDataStartOffset + pointer * columnsCount * 4;
 
                 float[] data = ((DataFormatter)serializer.Deserialize(PanoramaData.Parent.Filename)).Floats;
-                for (int i = 0; i < currentNumberOfFloatsToRead; i++)
+                for (int i = 0; i < currentNumberOfPointsToRead; i++)
                 {
                     ImageRow row = new ImageRow()
                     {
@@ -359,15 +359,13 @@ namespace Pelmemex.IMC.Data
                     yield return row;
                 }
 
-                pointer += currentNumberOfFloatsToRead;
+                pointer += currentNumberOfPointsToRead;
             }
         }
 
         public string Validate(string columnName)
         {
-            string error = string.Empty;
-
-            return error;
+            return string.Empty;
         }
 
         private void AddTICChannel()

@@ -444,7 +444,7 @@ namespace Pelmemex.IMC.Data
 
             // Maps into min..max quadratically. With min 0 and max 100, a value of 50 gives (50 /
             // 10)^2 = 25, and the result is clamped to the range.
-            float ret = (float)Math.Pow(((double)value + Math.Sqrt(MinValue * MaxValue)) / (Math.Sqrt(MinValue) + Math.Sqrt(MaxValue)), 2f);
+            float ret = (float)Math.Pow((value + Math.Sqrt(MinValue * MaxValue)) / (Math.Sqrt(MinValue) + Math.Sqrt(MaxValue)), 2f);
 
             if (ret < MinValue)
                 return MinValue;

@@ -85,9 +85,7 @@ namespace Pelmemex.IMC.Data
 
         public string Validate(string columnName)
         {
-            string error = string.Empty;
-
-            return error;
+            return string.Empty;
         }
 
         /// <summary>

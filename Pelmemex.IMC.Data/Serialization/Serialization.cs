@@ -15,56 +15,43 @@ namespace Pelmemex.IMC.Data.Serialization
     {
         public static object ConvertByteArrayToDataset(byte[] array)
         {
-            var obj = new object();
-            try
+            using (var strm = new MemoryStream(array))
             {
-                using (var strm = new MemoryStream(array))
+                // Only the types that ConvertDataSetToByteArray writes for the settings list
+                // are read.
+                var formatter = new BinaryFormatter
                 {
-                    // Only the types that ConvertDataSetToByteArray writes for the settings list
-                    // are read.
-                    var formatter = new BinaryFormatter
-                    {
-                        Binder = new AllowedTypesBinder(typeof(ObservableCollection<SettingsData>), typeof(ObservableCollection<>).GetNestedType("SimpleMonitor", BindingFlags.NonPublic).MakeGenericType(typeof(SettingsData)), typeof(List<SettingsData>), typeof(SettingsData))
-                    };
-                    obj = formatter.Deserialize(strm);
-                }
+                    Binder = new AllowedTypesBinder(typeof(ObservableCollection<SettingsData>), typeof(ObservableCollection<>).GetNestedType("SimpleMonitor", BindingFlags.NonPublic).MakeGenericType(typeof(SettingsData)), typeof(List<SettingsData>), typeof(SettingsData))
+                };
+                return formatter.Deserialize(strm);
             }
-            catch (Exception)
-            {
-                throw;
-            }
-            return obj;
         }
 
         public static byte[] ConvertDataSetToByteArray(object obj)
         {
-            byte[] buf = null;
             using (var ms = new MemoryStream())
             {
                 var formatter = new BinaryFormatter();
                 formatter.Serialize(ms, obj);
-                buf = ms.ToArray();
+                return ms.ToArray();
             }
-            return buf;
         }
 
         public static object DeserializeFromXml(string filename, XmlSerializer serializer)
         {
-            var obj = new object();
             using (var fs = new FileStream(filename, FileMode.Open, FileAccess.Read))
             {
                 var reader = XmlReader.Create(fs);
-                obj = serializer.Deserialize(reader);
+                return serializer.Deserialize(reader);
             }
-            return obj;
         }
 
         public static void SerializeToXml(object obj, string filename)
         {
-            var xdsx = new XmlSerializer(obj.GetType());
+            var serializer = new XmlSerializer(obj.GetType());
             using (var stream = File.Create(filename))
             {
-                xdsx.Serialize(stream, obj);
+                serializer.Serialize(stream, obj);
             }
         }
     }
