@@ -1,7 +1,6 @@
 using System.ComponentModel.Composition.Hosting;
 using System.Windows;
 using CytofShared;
-using Pelmemex.IMC.Contracts.Interfaces;
 using Pelmemex.IMC.Data;
 using Pelmemex.IMC.View;
 using Pelmemex.IMC.ViewModel;
@@ -34,7 +33,7 @@ namespace Pelmemex.IMC
 
             if (e.Args.Length > 0)
             {
-                ((IChildFormLoad)viewModel).LoadFile(e.Args[0]);
+                viewModel.LoadFile(e.Args[0]);
             }
         }
 

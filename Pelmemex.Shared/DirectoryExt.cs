@@ -2,13 +2,13 @@ using System.IO;
 
 namespace Pelmemex.Shared
 {
-    public static class DriectoryExt
+    public static class DirectoryExt
     {
         /// <summary>
         /// Returns path when nothing exists there yet, otherwise the first of "path (1)", "path
         /// (2)", ... that does not exist.
         /// </summary>
-        public static string NextAvailableDirectoryname(string path)
+        public static string NextAvailableDirectoryName(string path)
         {
             var candidate = path;
             for (var i = 1; Directory.Exists(candidate) || File.Exists(candidate); i++)

@@ -110,11 +110,9 @@ namespace Pelmemex.IMC.FileExport
 
         private bool IsValid()
         {
-            bool result = true;
             // Only the name part is checked, so a Filename like ".txt" or a bare folder path is
             // rejected.
-            result &= !string.IsNullOrEmpty(Path.GetFileNameWithoutExtension(Filename));
-            return result;
+            return !string.IsNullOrEmpty(Path.GetFileNameWithoutExtension(Filename));
         }
 
         /// <summary>
@@ -123,12 +121,12 @@ namespace Pelmemex.IMC.FileExport
         /// </summary>
         private string GetExportSubFolderName(ROI roi, string folder)
         {
-            return $"{folder}\\{Validation.ValidateFileName($"{("ROI" + roi.ID.ToString().PadLeft(3, '0'))}_{roi.Description}")}";
+            return $"{folder}\\{Validation.ValidateFileName($"ROI{roi.ID.ToString().PadLeft(3, '0')}_{roi.Description}")}";
         }
 
         private string GetExportfilePathWithoutExtension(ROI roi, string subFolder)
         {
-            string filenameNoSpecialChar = Validation.ValidateFileName($"{("ROI" + roi.ID.ToString().PadLeft(3, '0'))}_{roi.Description}");
+            string filenameNoSpecialChar = Validation.ValidateFileName($"ROI{roi.ID.ToString().PadLeft(3, '0')}_{roi.Description}");
             return $"{subFolder}\\{filenameNoSpecialChar}";
         }
 
@@ -139,8 +137,7 @@ namespace Pelmemex.IMC.FileExport
         private string GetChannelIDforExport(string channelId)
         {
             Regex r = new Regex(@"\d+");
-            string subResult;
-            subResult = r.Match(channelId, 0).Value;  // grab the number
+            string subResult = r.Match(channelId, 0).Value;  // grab the number
             string subResultLabel = channelId.Split('(')[0]; // grab the full label up to the '('
             return subResult + subResultLabel;
         }
@@ -291,13 +288,13 @@ namespace Pelmemex.IMC.FileExport
             ViewService.OpenWindowsExplorer(Folder);
         }
 
-        protected void ExportError(Exception exec)
+        protected void ExportError(Exception exception)
         {
-            MessageService.ShowMessage("Export cannot proceed due to the following error:\n" + exec.Message, @"Export Error", MessageButtons.OK, MessageIcon.Error);
+            MessageService.ShowMessage("Export cannot proceed due to the following error:\n" + exception.Message, @"Export Error", MessageButtons.OK, MessageIcon.Error);
         }
 
         // This method is used by derived classes
-        public bool ExportRoItoTiff(ROI roi, CancellationToken cancellationToken, IReportProgress progressReport, FileType fileType)
+        public bool ExportROIToTiff(ROI roi, CancellationToken cancellationToken, IReportProgress progressReport, FileType fileType)
         {
             if (cancellationToken.IsCancellationRequested)
             {
@@ -323,7 +320,7 @@ namespace Pelmemex.IMC.FileExport
 
             string multiFname = $@"{fnameNoExt}{Extension}";
 
-            string sumFname = $@"{fnameNoExt}{@"_summary.txt"}";
+            string sumFname = $@"{fnameNoExt}_summary.txt";
 
             if (IsSinglePage)
             {

@@ -45,7 +45,7 @@ namespace Pelmemex.IMC.FileExport
 
             // A fresh root folder is picked so an earlier export is never overwritten; Folder is
             // then replaced, so later calls nest inside it.
-            string rootFolderName = DriectoryExt.NextAvailableDirectoryname($"{Folder}\\{ Filename}");
+            string rootFolderName = DirectoryExt.NextAvailableDirectoryName($"{Folder}\\{ Filename}");
             Directory.CreateDirectory(rootFolderName);
             Folder = rootFolderName;
             IsRunning = true;
@@ -58,16 +58,14 @@ namespace Pelmemex.IMC.FileExport
                 bool any = false;
                 foreach (var roi in rois)
                 {
-                    bool cur = ExportRoItoTiff(roi, cancelToken, progressReport, FileType.OmeTiffGray16);
-                    any |= cur;
+                    any |= ExportROIToTiff(roi, cancelToken, progressReport, FileType.OmeTiffGray16);
                 }
                 return any;
             }, cancelToken);
 
             try
             {
-                bool result = await task;
-                finalResult = result;
+                finalResult = await task;
             }
             catch (OperationCanceledException)
             {

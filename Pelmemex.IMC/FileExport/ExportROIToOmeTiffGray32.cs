@@ -42,7 +42,7 @@ namespace Pelmemex.IMC.FileExport
 
             // A new unused directory under Folder becomes the export root and replaces Folder for
             // the rest of the run.
-            string rootFolderName = DriectoryExt.NextAvailableDirectoryname($@"{Folder}\{Filename}");
+            string rootFolderName = DirectoryExt.NextAvailableDirectoryName($@"{Folder}\{Filename}");
             Directory.CreateDirectory(rootFolderName);
             Folder = rootFolderName;
             IsRunning = true;
@@ -56,16 +56,14 @@ namespace Pelmemex.IMC.FileExport
 
                 foreach (var roi in rois)
                 {
-                    bool cur = ExportRoItoTiff(roi, cancelToken, progressReport, FileType.OmeTiffGray32);
-                    any |= cur;
+                    any |= ExportROIToTiff(roi, cancelToken, progressReport, FileType.OmeTiffGray32);
                 }
                 return any;
             }, cancelToken);
 
             try
             {
-                bool result = await task;
-                finalResult = result;
+                finalResult = await task;
             }
             catch (OperationCanceledException)
             {

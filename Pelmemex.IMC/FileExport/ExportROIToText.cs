@@ -47,9 +47,9 @@ namespace Pelmemex.IMC.FileExport
 
             // A new unused directory is created and becomes Folder; every ROI file goes directly
             // into it.
-            var rootFilename = DriectoryExt.NextAvailableDirectoryname($@"{Folder}\{Filename}");
-            Directory.CreateDirectory(rootFilename);
-            Folder = rootFilename;
+            var rootFolderName = DirectoryExt.NextAvailableDirectoryName($@"{Folder}\{Filename}");
+            Directory.CreateDirectory(rootFolderName);
+            Folder = rootFolderName;
             IsRunning = true;
             progressReport.Show(rois.Count(), "Exporting...");
 
@@ -61,16 +61,14 @@ namespace Pelmemex.IMC.FileExport
 
                 foreach (var roi in rois)
                 {
-                    bool cur = InternalExport(roi, cancelToken, progressReport);
-                    any |= cur;
+                    any |= InternalExport(roi, cancelToken, progressReport);
                 }
                 return any;
             }, cancelToken);
 
             try
             {
-                bool result = await task;
-                finalResult = result;
+                finalResult = await task;
             }
             catch (OperationCanceledException)
             {
@@ -137,7 +135,7 @@ namespace Pelmemex.IMC.FileExport
 
             using (StreamWriter outputFile = File.CreateText(filename))
             {
-                outputFile.WriteLine(string.Join("\t", header));
+                outputFile.WriteLine(header);
                 foreach (string line in rows)
                 {
                     // Cancellation only changes the message here; the file is still written to the

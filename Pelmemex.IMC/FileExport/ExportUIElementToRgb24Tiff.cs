@@ -35,7 +35,7 @@ namespace Pelmemex.IMC.FileExport
             {
                 // A non-UIElement input fails this cast and is rethrown as a plain Exception with
                 // the same message.
-                UIElement exportuiElement = (UIElement)exportable;
+                UIElement uiElement = (UIElement)exportable;
 
                 if (string.IsNullOrWhiteSpace(Filename))
                 {
@@ -45,8 +45,8 @@ namespace Pelmemex.IMC.FileExport
                 // 96 dpi is the WPF device-independent unit, so one pixel per unit before scaling
                 // to RenderSize.
                 int dpi = 96;
-                var bitmap = ImageProcessing.ConvertUIElementToBitmap(exportuiElement, dpi);
-                var resizedBitmap = ImageProcessing.ScaleBitmapSource(bitmap, exportuiElement.RenderSize);
+                var bitmap = ImageProcessing.ConvertUIElementToBitmap(uiElement, dpi);
+                var resizedBitmap = ImageProcessing.ScaleBitmapSource(bitmap, uiElement.RenderSize);
                 ImageProcessing.SaveToFile(Filename, resizedBitmap);
             }
             catch(Exception ex)

@@ -149,21 +149,19 @@ namespace Pelmemex.IMC.FileHandler
 
             // First() throws when the file has no slide row.
             MCDSchema.SlideRow slide = this.mcdSchemas.InternalSchema.Slide.First();
-            var slideImage = this.ReadImage(slide.ImageStartOffset);
-
-            this.dataAccess.Schema.SlideImage = slideImage;
+            this.dataAccess.Schema.SlideImage = this.ReadImage(slide.ImageStartOffset);
 
             foreach (var panorama in this.mcdSchemas.InternalSchema.Panorama)
             {
-                var acquistionROIs = this.mcdSchemas.InternalSchema.AcquisitionROI.Where(x => x.PanoramaID == panorama.ID);
+                var acquisitionROIs = this.mcdSchemas.InternalSchema.AcquisitionROI.Where(x => x.PanoramaID == panorama.ID);
 
                 this.dataAccess.CreateNewPanorama(panorama.ID, panorama.Description, panorama.ImageStartOffset);
                                 
-                foreach (var acquistionROI in acquistionROIs)
+                foreach (var acquisitionROI in acquisitionROIs)
                 {
                     // Only the first acquisition of each ROI is used. Missing ones and
                     // acquisitions without data are skipped.
-                    var acquisition = this.mcdSchemas.InternalSchema.Acquisition.FirstOrDefault(x => x.AcquisitionROIID == acquistionROI.ID);
+                    var acquisition = this.mcdSchemas.InternalSchema.Acquisition.FirstOrDefault(x => x.AcquisitionROIID == acquisitionROI.ID);
 
                     if(acquisition != null && acquisition.Status == AcquisitionStatus.Done)
                     {

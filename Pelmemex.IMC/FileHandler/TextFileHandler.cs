@@ -189,12 +189,12 @@ namespace Pelmemex.IMC.FileHandler
             acqCh.OrderNumber = 3;
             this.mcdAccess.AddNewRow(acqRow, acqCh);
 
-            var acount = 4;
+            var orderNumber = 4;
             extractedChannels.ToList().ForEach(x =>
             {
                 acqCh = this.mcdAccess.Schemas.NewAcquisitionChannelRow;
                 acqCh.ChannelName = x.Channel;
-                acqCh.OrderNumber = acount++;
+                acqCh.OrderNumber = orderNumber++;
                 acqCh.ChannelLabel = x.Label;
               
                 this.mcdAccess.AddNewRow(acqRow, acqCh);
@@ -229,18 +229,17 @@ namespace Pelmemex.IMC.FileHandler
         /// </summary>
         private List<ChannelIndex> GetHeaders(string headerLine, out int xIndex, out int yIndex, out int zIndex)
         {
-            var index = 0;
-            var tArray = this.SplitValues(headerLine);
+            var columns = this.SplitValues(headerLine);
 
-            xIndex = tArray.Where(x => x.Channel == "X").Select(x => x.Index).FirstOrDefault();
-            yIndex = tArray.Where(x => x.Channel == "Y").Select(x => x.Index).FirstOrDefault();
-            zIndex = tArray.Where(x => x.Channel == "Z").Select(x => x.Index).FirstOrDefault();
+            xIndex = columns.Where(x => x.Channel == "X").Select(x => x.Index).FirstOrDefault();
+            yIndex = columns.Where(x => x.Channel == "Y").Select(x => x.Index).FirstOrDefault();
+            zIndex = columns.Where(x => x.Channel == "Z").Select(x => x.Index).FirstOrDefault();
 
-            index = zIndex;
+            var index = zIndex;
 
             // The VerifyFileFormat prefix puts Z at column 5, so the channels are columns 6 and
             // up.
-            return tArray.Where(x => x.Index > index).ToList();
+            return columns.Where(x => x.Index > index).ToList();
         }
 
         private void ReadData()

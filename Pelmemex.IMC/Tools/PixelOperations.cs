@@ -112,7 +112,7 @@ namespace Pelmemex.IMC.Tools
             }
         }
 
-        private IPixelOperation<ROIChannel> GetOperation( Pelmemex.IMC.Contracts.Interfaces.PixelOperationName name )
+        private IPixelOperation<ROIChannel> GetOperation( PixelOperationName name )
         {
             return pixelOperation.Where( x => x.Metadata.Operation == name ).Select( x => x.Value ).FirstOrDefault();
         }

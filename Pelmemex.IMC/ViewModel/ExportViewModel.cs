@@ -24,7 +24,7 @@ namespace Pelmemex.IMC.ViewModel
 		private PanoramaData currentPanorama;
 		private bool disposed;
 		private List<ROI> selectedRois;
-		private CancellationTokenSource exportCancelTSrouce;
+		private CancellationTokenSource exportCancelTokenSource;
 		private bool selectAllRois;
 		private bool selectAllChannels;
 
@@ -63,7 +63,7 @@ namespace Pelmemex.IMC.ViewModel
 		}
 
 		/// <summary>
-		/// Initalize the datatype, strategies and the panorama.
+		/// Initialize the datatype, strategies and the panorama.
 		/// </summary>
 		public void Initialize()
 		{
@@ -98,7 +98,7 @@ namespace Pelmemex.IMC.ViewModel
 		{
 			// Disabled once cancellation has been requested, so repeated clicks do not cancel a
 			// source that is being disposed.
-			return exportCancelTSrouce != null && !exportCancelTSrouce.IsCancellationRequested && Export.Strategy.IsRunning;
+			return exportCancelTokenSource != null && !exportCancelTokenSource.IsCancellationRequested && Export.Strategy.IsRunning;
 		}
 
 		private bool CanOpenFolder()
@@ -132,23 +132,23 @@ namespace Pelmemex.IMC.ViewModel
 			Export.Strategy.Folder = Export.Folder;
 			// A fresh token source per export, so a cancel from an earlier run never affects this
 			// one.
-			exportCancelTSrouce = new CancellationTokenSource();
+			exportCancelTokenSource = new CancellationTokenSource();
 			// ROIs whose IsSelected is null count as selected, matching the test in
 			// CanStartExport.
-			Export.Strategy.Export(DataAccess.AllROIs.Where(x => x.IsSelected != false), exportCancelTSrouce.Token, ReportProgress);
+			Export.Strategy.Export(DataAccess.AllROIs.Where(x => x.IsSelected != false), exportCancelTokenSource.Token, ReportProgress);
 		}
 
 		private void ExportCancel()
 		{
 			// Nothing to cancel until an export has been started, because the token source is only
 			// created in ExportStart.
-			if (exportCancelTSrouce == null) return;
+			if (exportCancelTokenSource == null) return;
 
-			exportCancelTSrouce.Cancel();
+			exportCancelTokenSource.Cancel();
 			// Blocks the calling thread for one second after cancelling so the running export can
 			// observe the token before its source is disposed.
 			Thread.Sleep(1000);
-			exportCancelTSrouce.Dispose();
+			exportCancelTokenSource.Dispose();
 		}
 
 		private void OpenFolder()
