@@ -30,8 +30,6 @@ namespace Pelmemex.IMC.ImageProcessing
             float integral = 0.0f;
             float max = float.MinValue;
             float min = float.MaxValue;
-            float max_2 = 0.0f;
-            float min_2 = 0.0f;
 
             // Bounds are truncated to int, so fractional rect edges are cut toward zero.
             for (var i = (int)rect.Y; i < (int)rect.Bottom; i++)
@@ -41,11 +39,6 @@ namespace Pelmemex.IMC.ImageProcessing
                     v = source[i][j];
 
                     integral += v;
-
-                    if (max_2 < v)
-                        max_2 = v;
-                    if (min_2 < v)
-                        min_2 = v;
 
                     if (max < v)
                         max = v;
@@ -95,31 +88,28 @@ namespace Pelmemex.IMC.ImageProcessing
         /// </summary>
         public void CalculateMinMax(float[,,] source, out float min, out float max)
         {
-            int remainingx = source.GetLength(0) - 1;
-            int z = 0;
+            int row = source.GetLength(0) - 1;
+            int col = 0;
 
-            int i = 0;
             float val = 0.0f;
 
             min = float.MaxValue;
             max = float.MinValue;
 
-            while (remainingx >= 0)
+            while (row >= 0)
             {
-                z = source.GetLength(1) - 1;
-                while (z >= 0)
+                col = source.GetLength(1) - 1;
+                while (col >= 0)
                 {
-                    i = 0;
-
-                    val = source[remainingx, z, i];
+                    val = source[row, col, 0];
                     if (val > max)
                         max = val;
                     if (val < min)
                         min = val;
-                    z--;
+                    col--;
                 }
 
-                remainingx--;
+                row--;
             }
         }
 
@@ -128,19 +118,19 @@ namespace Pelmemex.IMC.ImageProcessing
         /// </summary>
         public double CalculateXIntegral(float[,,] source, int y)
         {
-            double maxx = 0.0;
+            double sum = 0.0;
 
-            int i2 = 0;
-            int max2 = source.GetLength(1);
+            int x = 0;
+            int width = source.GetLength(1);
 
-            while (i2 < max2)
+            while (x < width)
             {
-                maxx += source[y, i2, 0];
+                sum += source[y, x, 0];
 
-                i2++;
+                x++;
             }
 
-            return maxx;
+            return sum;
         }
 
         /// <summary>
@@ -151,16 +141,16 @@ namespace Pelmemex.IMC.ImageProcessing
         {
             BGR bgr = new BGR(0, 0, 0);
 
-            int i2 = 0;
-            int max2 = source.GetLength(1);
+            int x = 0;
+            int width = source.GetLength(1);
 
-            while (i2 < max2)
+            while (x < width)
             {
-                bgr.B += source[y, i2, 0];
-                bgr.G += source[y, i2, 1];
-                bgr.R += source[y, i2, 2];
+                bgr.B += source[y, x, 0];
+                bgr.G += source[y, x, 1];
+                bgr.R += source[y, x, 2];
 
-                i2++;
+                x++;
             }
 
             return bgr;
@@ -181,44 +171,43 @@ namespace Pelmemex.IMC.ImageProcessing
 
             // The column range is clipped to the array width, and reads start at the clipped
             // first column.
-            int sizexi = Math.Min(r2, source.GetLength(1)) - Math.Max(r1, 0);
+            int count = Math.Min(r2, source.GetLength(1)) - Math.Max(r1, 0);
             int rc = 3;
-            float integralt = 0.0f;
+            float sum = 0.0f;
             float[] max = new float[3];
             float[] val = new float[3];
 
-            float[,] integral = new float[sizexi, 3];
-            dest = new float[size, sizexi, 1];
+            float[,] integral = new float[count, 3];
+            dest = new float[size, count, 1];
 
-            for (i = 0; i < sizexi; i++)
+            for (i = 0; i < count; i++)
             {
                 ic = 0;
 
                 while (ic < rc)
                 {
-                    x = 0;
-                    integralt = 0.0f;
+                    sum = 0.0f;
 
                     x = 0;
                     while (x < sizeY)
                     {
                         // Sums one channel down every row for the current column.
-                        integralt += source[x, i + Math.Max(r1, 0), ic];
+                        sum += source[x, i + Math.Max(r1, 0), ic];
                         x++;
                     }
 
                     // The per-channel maximum starts at 0, so a channel whose sums are all
                     // negative or zero keeps max 0 and maps to 0.
-                    if (integralt > max[ic])
-                        max[ic] = integralt;
+                    if (sum > max[ic])
+                        max[ic] = sum;
 
-                    integral[i, ic] = integralt;
+                    integral[i, ic] = sum;
                     ic++;
                 }
             }
 
             i = 0;
-            while (i < sizexi)
+            while (i < count)
             {
                 x = 0;
                 while (x < size)
@@ -254,35 +243,35 @@ namespace Pelmemex.IMC.ImageProcessing
         /// </summary>
         public double CalculateYIntegral(float[,,] source, int x)
         {
-            double maxy = 0.0;
+            double sum = 0.0;
 
-            int i2 = 0;
-            int max2 = source.GetLength(0);
+            int y = 0;
+            int height = source.GetLength(0);
 
-            while (i2 < max2)
+            while (y < height)
             {
-                maxy += source[i2, x, 0];
+                sum += source[y, x, 0];
 
-                i2++;
+                y++;
             }
 
-            return maxy;
+            return sum;
         }
 
         public BGR CalculateYIntegralBGR(float[,,] source, int x)
         {
             BGR bgr = new BGR(0, 0, 0);
 
-            int i2 = 0;
-            int max2 = source.GetLength(0);
+            int y = 0;
+            int height = source.GetLength(0);
 
-            while (i2 < max2)
+            while (y < height)
             {
-                bgr.B += source[i2, x, 0];
-                bgr.G += source[i2, x, 1];
-                bgr.R += source[i2, x, 2];
+                bgr.B += source[y, x, 0];
+                bgr.G += source[y, x, 1];
+                bgr.R += source[y, x, 2];
 
-                i2++;
+                y++;
             }
 
             return bgr;
@@ -303,39 +292,38 @@ namespace Pelmemex.IMC.ImageProcessing
 
             // The row range is clipped to the array height, and reads start at the clipped first
             // row.
-            int sizexi = Math.Min(r2, source.GetLength(0)) - Math.Max(r1, 0);
+            int count = Math.Min(r2, source.GetLength(0)) - Math.Max(r1, 0);
             sizeX = source.GetLength(1);
             int rc = 3;
-            float integralt = 0.0f;
+            float sum = 0.0f;
 
             float[] max = new float[3];
 
 
             float[] val = new float[3];
 
-            float[,] integral = new float[sizexi, rc];
-            dest = new float[sizexi, size, 1];
+            float[,] integral = new float[count, rc];
+            dest = new float[count, size, 1];
 
             i = 0;
-            while (i < sizexi)
+            while (i < count)
             {
                 ic = 0;
                 while (ic < rc)
                 {
-                    y = 0;
-                    integralt = 0.0f;
+                    sum = 0.0f;
 
                     y = 0;
                     while (y < sizeX)
                     {
-                        integralt += source[i + Math.Max(r1, 0), y, ic];
+                        sum += source[i + Math.Max(r1, 0), y, ic];
                         y++;
                     }
 
-                    if (integralt > max[ic])
-                        max[ic] = integralt;
+                    if (sum > max[ic])
+                        max[ic] = sum;
 
-                    integral[i, ic] = integralt;
+                    integral[i, ic] = sum;
                     ic++;
                 }
 
@@ -343,7 +331,7 @@ namespace Pelmemex.IMC.ImageProcessing
             }
 
             i = 0;
-            while (i < sizexi)
+            while (i < count)
             {
                 y = 0;
                 while (y < size)
@@ -584,7 +572,7 @@ namespace Pelmemex.IMC.ImageProcessing
 
             int dataRows = data.GetLength(0);
             int dataColumns = data.GetLength(1);
-            int numColoumns = data.GetLength(2);
+            int planeCount = data.GetLength(2);
 
             // This holds three slots, so data with more than three planes throws here.
             float[] maxRC = new float[3];
@@ -600,7 +588,7 @@ namespace Pelmemex.IMC.ImageProcessing
                 {
                     r = 0;
 
-                    while (r < numColoumns)
+                    while (r < planeCount)
                     {
                         if (maxRC[r] < data[y, z, r])
                         {
@@ -626,7 +614,7 @@ namespace Pelmemex.IMC.ImageProcessing
                 while (z < dataColumns)
                 {
                     r = 0;
-                    while (r < numColoumns)
+                    while (r < planeCount)
                     {
                         clone[y, z, r] = (data[y, z, r] / maxRC[r]) * 255;
                         r++;

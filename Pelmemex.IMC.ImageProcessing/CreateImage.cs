@@ -32,7 +32,7 @@ namespace Pelmemex.IMC.ImageProcessing
 
                 channel.Thumbnail = thumbnail;
 
-                // Once the data has been use, go ahead and release it. The memory footprint is too high to keep it around.
+                // Once the data has been used, go ahead and release it. The memory footprint is too high to keep it around.
                 channel.Page.ClearRawData();
             }
             finally

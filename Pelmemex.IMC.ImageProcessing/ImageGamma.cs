@@ -32,7 +32,7 @@ namespace Pelmemex.IMC.ImageProcessing
                 // BGR is cleared before the work starts, so a failure leaves null rather than the
                 // old data.
                 channel.Page.BGR = null;
-                float[,,] critical = new float[height, width, 3];
+                float[,,] bgr = new float[height, width, 3];
 
                 y = 0;
                 while (y < height)
@@ -44,9 +44,9 @@ namespace Pelmemex.IMC.ImageProcessing
                         // Raw data is read as [row][column] and must cover the region's height and
                         // width. A negative value with a fractional gamma gives NaN.
                         result = (float)Math.Pow(channel.Page.RawData[y][x], channel.Gamma);
-                        critical[y, x, 0] = result;
-                        critical[y, x, 1] = result;
-                        critical[y, x, 2] = result;
+                        bgr[y, x, 0] = result;
+                        bgr[y, x, 1] = result;
+                        bgr[y, x, 2] = result;
                         if (result < newMin)
                             newMin = result;
                         if (result > newMax)
@@ -56,7 +56,7 @@ namespace Pelmemex.IMC.ImageProcessing
                     y++;
                 }
 
-                channel.Page.BGR = critical;
+                channel.Page.BGR = bgr;
             }
             catch
             {

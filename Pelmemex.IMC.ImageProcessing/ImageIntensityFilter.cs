@@ -30,7 +30,7 @@ namespace Pelmemex.IMC.ImageProcessing
                 float result = 0.0f;
                 float newMin = float.MaxValue;
                 float newMax = float.MinValue;
-                float[,,] list = new float[h, w, 3];
+                float[,,] bgr = new float[h, w, 3];
 
                 i = 0;
                 while (i < h)
@@ -42,9 +42,9 @@ namespace Pelmemex.IMC.ImageProcessing
                         // BGR must already be filled by an earlier step. If it is null, the catch
                         // below runs.
                         result = Math.Max(channel.I_MinQ, Math.Min(channel.Page.BGR[i, j, 0], channel.I_MaxQ));
-                        list[i, j, 0] = result;
-                        list[i, j, 1] = result;
-                        list[i, j, 2] = result;
+                        bgr[i, j, 0] = result;
+                        bgr[i, j, 1] = result;
+                        bgr[i, j, 2] = result;
                         if (result < newMin)
                             newMin = result;
                         if (result > newMax)
@@ -54,7 +54,7 @@ namespace Pelmemex.IMC.ImageProcessing
                     i++;
                 }
 
-                channel.Page.BGR = list;
+                channel.Page.BGR = bgr;
             }
             catch
             {

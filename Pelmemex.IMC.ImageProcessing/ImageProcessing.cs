@@ -258,11 +258,11 @@ namespace Pelmemex.IMC.ImageProcessing
                 // fraction of the span between the first and last bin values. The last qualifying
                 // bin's lower edge wins. For cumulative counts going from 0 to 1000 with
                 // LowSignalPercentile 5, the threshold is 50.
-                if (bin.Value < (((double)(channel.LowSignalPercentile) * .01) * (histMax - histMin)) + histMin)
+                if (bin.Value < ((channel.LowSignalPercentile * .01) * (histMax - histMin)) + histMin)
                 {
                     minIntensity = bin.Range.Min;
                 }
-                if (bin.Value < (((double)(channel.HighSignalPercentile) * .01) * (histMax - histMin)) + histMin)
+                if (bin.Value < ((channel.HighSignalPercentile * .01) * (histMax - histMin)) + histMin)
                 {
                     maxIntensity = bin.Range.Min;
                 }
@@ -379,20 +379,20 @@ namespace Pelmemex.IMC.ImageProcessing
             if (array == null)
                 return null;
 
-            int width = array.GetLength(0);
+            int rowCount = array.GetLength(0);
             // Assumes a non-empty, rectangular jagged array: every row is taken to be as long as
             // row 0, and the output is flattened row by row.
-            int height = array[0].GetLength(0);
+            int columnCount = array[0].GetLength(0);
 
-            double[] doubles = new double[width * height];
+            double[] doubles = new double[rowCount * columnCount];
             double pixelValue;
 
-            for (int row = 0; row < width; row++)
+            for (int row = 0; row < rowCount; row++)
             {
-                for (int col = 0; col < height; col++)
+                for (int col = 0; col < columnCount; col++)
                 {
                     pixelValue = array[row][col];
-                    doubles[(row * height) + col] = pixelValue;
+                    doubles[(row * columnCount) + col] = pixelValue;
                 }
             }
 
@@ -405,23 +405,23 @@ namespace Pelmemex.IMC.ImageProcessing
             if (array == null)
                 return null;
 
-            int width = array.GetLength(0);
-            int height = array[0].GetLength(0);
+            int rowCount = array.GetLength(0);
+            int columnCount = array[0].GetLength(0);
 
-            double[] doubles = new double[width * height];
+            double[] doubles = new double[rowCount * columnCount];
             float pixelValue;
             double maxValue = 0;
 
-            for (int row = 0; row < width; row++)
+            for (int row = 0; row < rowCount; row++)
             {
-                for (int col = 0; col < height; col++)
+                for (int col = 0; col < columnCount; col++)
                 {
                     pixelValue = array[row][col];
                     if (pixelValue > maxValue)
                     {
                         maxValue = pixelValue;
                     }
-                    doubles[(row * height) + col] = pixelValue;
+                    doubles[(row * columnCount) + col] = pixelValue;
                 }
             }
             max = maxValue;
@@ -514,7 +514,7 @@ namespace Pelmemex.IMC.ImageProcessing
         {
             // The rendering resolution is relative to the WPF base of 96 DPI. 300 DPI gives a
             // scale of 3.125, so a 100-unit element renders 312 pixels wide.
-            var scale = (double)resolution / (double)96;
+            var scale = resolution / 96.0;
 
             // Measure and Arrange give the element a layout even when it is not shown on screen.
             // Without them it may render empty.
@@ -613,7 +613,7 @@ namespace Pelmemex.IMC.ImageProcessing
             var width = 0;
             var height = 0;
             var x = 0; var y = 0;
-            var pixelValue = 0U;
+            var pixelIndex = 0U;
 
             height = data.GetLength(0);  //Rows
             width = data.GetLength(1);  //Cols
@@ -628,16 +628,16 @@ namespace Pelmemex.IMC.ImageProcessing
                     // Prgba128Float stores R, G, B, A. Channel 2 is written as red, and alpha is
                     // fixed at 1 so the premultiplied values are used unchanged. No scaling is
                     // applied, so inputs are expected in 0..1.
-                    pixelArray[pixelValue++] = data[x, y, 2];
-                    pixelArray[pixelValue++] = data[x, y, 1];
-                    pixelArray[pixelValue++] = data[x, y, 0];
-                    pixelArray[pixelValue++] = 1f;
+                    pixelArray[pixelIndex++] = data[x, y, 2];
+                    pixelArray[pixelIndex++] = data[x, y, 1];
+                    pixelArray[pixelIndex++] = data[x, y, 0];
+                    pixelArray[pixelIndex++] = 1f;
                 }
 
-                // pixelValue is width * 4 floats at this point, so this stride is width * 64
+                // pixelIndex is width * 4 floats at this point, so this stride is width * 64
                 // bytes. The row data itself is 16 bytes per pixel.
-                bitmap.WritePixels(new Int32Rect(0, x, width, 1), pixelArray, (int)pixelValue * 16, 0);
-                pixelValue = 0;
+                bitmap.WritePixels(new Int32Rect(0, x, width, 1), pixelArray, (int)pixelIndex * 16, 0);
+                pixelIndex = 0;
             }
 
             return bitmap;
@@ -651,7 +651,7 @@ namespace Pelmemex.IMC.ImageProcessing
             var width = 0;
             var height = 0;
             var x = 0; var y = 0; var z = 0;
-            var pixelValue = 0U;
+            var pixelIndex = 0U;
 
             height = data.GetLength(0);  //Rows
             width = data.GetLength(1);  //Cols
@@ -711,15 +711,15 @@ namespace Pelmemex.IMC.ImageProcessing
                     if (pixelG > ushort.MaxValue) pixelG = ushort.MaxValue;
                     if (pixelB > ushort.MaxValue) pixelB = ushort.MaxValue;
 
-                    pixelArray[pixelValue++] = (ushort)pixelR;
-                    pixelArray[pixelValue++] = (ushort)pixelG;
-                    pixelArray[pixelValue++] = (ushort)pixelB;
+                    pixelArray[pixelIndex++] = (ushort)pixelR;
+                    pixelArray[pixelIndex++] = (ushort)pixelG;
+                    pixelArray[pixelIndex++] = (ushort)pixelB;
                 }
 
-                // After the row loop pixelValue equals width * 3, so this stride is width * 18
+                // After the row loop pixelIndex equals width * 3, so this stride is width * 18
                 // bytes. That is larger than the 6 * width bytes that one Rgb48 row needs.
-                bitmap.WritePixels(new Int32Rect(0, x, width, 1), pixelArray, (int)pixelValue * 2 * 3, 0);
-                pixelValue = 0;
+                bitmap.WritePixels(new Int32Rect(0, x, width, 1), pixelArray, (int)pixelIndex * 2 * 3, 0);
+                pixelIndex = 0;
             }
 
             return bitmap;
@@ -819,7 +819,7 @@ namespace Pelmemex.IMC.ImageProcessing
             var width = 0;
             var height = 0;
             var x = 0; var y = 0; var z = 0;
-            uint pixelValue = 0;
+            uint pixelIndex = 0;
 
             height = data.GetLength(0);  //Rows
             width = data.GetLength(1);  //Cols
@@ -875,15 +875,15 @@ namespace Pelmemex.IMC.ImageProcessing
                     if (pixelG > byte.MaxValue) pixelG = byte.MaxValue;
                     if (pixelB > byte.MaxValue) pixelB = byte.MaxValue;
 
-                    pixelArray[pixelValue++] = (byte)pixelR;
-                    pixelArray[pixelValue++] = (byte)pixelG;
-                    pixelArray[pixelValue++] = (byte)pixelB;
+                    pixelArray[pixelIndex++] = (byte)pixelR;
+                    pixelArray[pixelIndex++] = (byte)pixelG;
+                    pixelArray[pixelIndex++] = (byte)pixelB;
                 }
 
-                // As in the Rgb48 path, pixelValue here is width * 3, giving a stride of width * 9
+                // As in the Rgb48 path, pixelIndex here is width * 3, giving a stride of width * 9
                 // bytes rather than one row's 3 * width.
-                bitmap.WritePixels(new Int32Rect(0, x, width, 1), pixelArray, (int)pixelValue * 3, 0);
-                pixelValue = 0;
+                bitmap.WritePixels(new Int32Rect(0, x, width, 1), pixelArray, (int)pixelIndex * 3, 0);
+                pixelIndex = 0;
             }
 
             return bitmap;
@@ -1052,7 +1052,7 @@ namespace Pelmemex.IMC.ImageProcessing
                             for (int j = 0; j < x.ROI.Width; j++)
                             {
                                 var mV = (x.Page.RawData[i][j] * maxInv);
-                                BitConverter.GetBytes((float)(mV)).CopyTo(pix, (4 * j));
+                                BitConverter.GetBytes(mV).CopyTo(pix, (4 * j));
                             }
 
                             mTif.WriteScanline(pix, i);

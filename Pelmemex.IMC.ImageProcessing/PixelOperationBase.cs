@@ -21,7 +21,7 @@ namespace Pelmemex.IMC.ImageProcessing
         [Import]
         protected ImageProcessing ImageProcessing;
 
-        public abstract void Run(ROIChannel channels, System.Threading.CancellationToken token, IReportProgress reportProgress);
+        public abstract void Run(ROIChannel channel, System.Threading.CancellationToken token, IReportProgress reportProgress);
 
         public IPixelOperation<ROIChannel> Predecessor { get; set; }
     }

@@ -36,8 +36,8 @@ namespace Pelmemex.IMC.ImageProcessing
                 float maxG = channel.I_MaxQ;
                 // The gamma is applied to the thresholds too, so that after the clamp the
                 // normalised value v falls in 0..1.
-                float min = (float)Math.Pow((double)minG, (double)gamma);
-                float max = (float)Math.Pow((double)maxG, (double)gamma);
+                float min = (float)Math.Pow(minG, gamma);
+                float max = (float)Math.Pow(maxG, gamma);
 
                 int depth = channel.ROI.ColorDepth;
 
@@ -69,7 +69,7 @@ namespace Pelmemex.IMC.ImageProcessing
                         token.ThrowIfCancellationRequested();
                         v = channel.Page.RawData[y][x];
                         v = Math.Max(minG, Math.Min(v, maxG));
-                        v = (float)Math.Pow((double)v, (double)gamma);
+                        v = (float)Math.Pow(v, gamma);
                         // If I_MinQ is not below I_MaxQ, the range is empty and the pixel becomes
                         // black rather than NaN.
                         v = (max > min) ? (v - min) / (max - min) : 0.0f;

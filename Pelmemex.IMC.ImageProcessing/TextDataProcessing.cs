@@ -37,8 +37,8 @@ namespace Pelmemex.IMC.ImageProcessing
                 // File.CreateText overwrites any existing file.
                 using (StreamWriter sw = File.CreateText(filename))
                 {
-                    sw.WriteLine(string.Join("\t", header));
-                    values.DoForEach((line) => sw.WriteLine(string.Join("\t", line)));
+                    sw.WriteLine(header);
+                    values.DoForEach((line) => sw.WriteLine(string.Join(dlmS, line)));
                 }
             }
             catch (Exception ex)
@@ -83,8 +83,8 @@ namespace Pelmemex.IMC.ImageProcessing
                 // The extension is forced to .txt whatever extension the caller passes.
                 using (StreamWriter sw = File.CreateText(Path.ChangeExtension(filename, ".txt")))
                 {
-                    sw.WriteLine(string.Join("\t", header));
-                    values.DoForEach((line) => sw.WriteLine(string.Join("\t", line)));
+                    sw.WriteLine(header);
+                    values.DoForEach((line) => sw.WriteLine(string.Join(dlmS, line)));
                 }
             }
             catch (Exception ex) { throw ex; }
