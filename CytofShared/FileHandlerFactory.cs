@@ -24,7 +24,7 @@ namespace CytofShared
         {
             if (string.IsNullOrEmpty(filename))
                 return null;
-            //Find file handler with specificed extension
+            //Find file handler with specified extension
             IIMCFileHandlingStrategy handler =
                 fileHandlingStrategies.Where(
                     x =>
@@ -99,9 +99,7 @@ namespace CytofShared
                 return null;
 
             mcdImageSerializer.ReadOffset = start;
-            System.Drawing.Image img = mcdImageSerializer.Deserialize(this.Filename) as System.Drawing.Bitmap;
-            
-			return img;
+            return mcdImageSerializer.Deserialize(this.Filename) as System.Drawing.Bitmap;
         }
         public void Save(MCDSchemas schemas)
         {
@@ -186,17 +184,17 @@ namespace CytofShared
             return new MCDSchemas(publicReader, schemaReader, Filename);
         }
 
-        private string ExtractSchemaXml(string xmlString, string key1, string key2)
+        private string ExtractSchemaXml(string xmlString, string startText, string endText)
         {
             string xmlSchema = string.Empty;
             if (string.IsNullOrEmpty(xmlString))
                 return null;
-            int sPos = xmlString.IndexOf(key1);
+            int sPos = xmlString.IndexOf(startText);
             if (sPos < 0) return null;
-            int ePos = xmlString.IndexOf(key2, sPos);
+            int ePos = xmlString.IndexOf(endText, sPos);
             if (sPos < 0 || ePos < 0 || ePos <= sPos)
                 return xmlSchema;
-            xmlSchema = xmlString.Substring(sPos, ePos - sPos + key2.Length);
+            xmlSchema = xmlString.Substring(sPos, ePos - sPos + endText.Length);
             return xmlSchema;
         }
         public string GetSchemaXML()

@@ -189,7 +189,7 @@ namespace CytofShared
             // this region as its parent. This only works if the region's row passes the view
             // filter and is last in the view.
             AcquisitionROIs.MoveCurrentToLast();
-            AddNewAcquisitionToSelectedAcqusitionROI();
+            AddNewAcquisitionToSelectedAcquisitionROI();
         }
 
         public void AddNewAcquisition()
@@ -208,7 +208,7 @@ namespace CytofShared
             AddNewRow(parentRow, newRow);
         }
 
-        public void AddNewAcquisitionToSelectedAcqusitionROI()
+        public void AddNewAcquisitionToSelectedAcquisitionROI()
         {
             var parentRow = SelectedAcquisitionROIRow;
             if (parentRow == null) return;
@@ -226,28 +226,28 @@ namespace CytofShared
             // Every new acquisition gets the coordinate channels X, Y and Z at orders 0 to 2. The
             // channel queries and the channel view leave out these one-letter names, so users only
             // see the measurement channels.
-            var newACQChannelRow = Schemas.NewAcquisitionChannelRow;
-            newACQChannelRow.ChannelName = "X";
-            newACQChannelRow.ChannelLabel = "X";
-            newACQChannelRow.OrderNumber = 0;
-            AddNewRow(childRow, newACQChannelRow);
-            var newACQChannelRow2 = Schemas.NewAcquisitionChannelRow;
-            newACQChannelRow2.ChannelName = "Y";
-            newACQChannelRow2.ChannelLabel = "Y";
-            newACQChannelRow2.OrderNumber = 1;
-            AddNewRow(childRow, newACQChannelRow2);
-            var newACQChannelRow3 = Schemas.NewAcquisitionChannelRow;
-            newACQChannelRow3.ChannelName = "Z";
-            newACQChannelRow3.ChannelLabel = "Z";
-            newACQChannelRow3.OrderNumber = 2;
-            AddNewRow(childRow, newACQChannelRow3);
+            var xChannelRow = Schemas.NewAcquisitionChannelRow;
+            xChannelRow.ChannelName = "X";
+            xChannelRow.ChannelLabel = "X";
+            xChannelRow.OrderNumber = 0;
+            AddNewRow(childRow, xChannelRow);
+            var yChannelRow = Schemas.NewAcquisitionChannelRow;
+            yChannelRow.ChannelName = "Y";
+            yChannelRow.ChannelLabel = "Y";
+            yChannelRow.OrderNumber = 1;
+            AddNewRow(childRow, yChannelRow);
+            var zChannelRow = Schemas.NewAcquisitionChannelRow;
+            zChannelRow.ChannelName = "Z";
+            zChannelRow.ChannelLabel = "Z";
+            zChannelRow.OrderNumber = 2;
+            AddNewRow(childRow, zChannelRow);
 
             // The acquisition view can only move to the wrapper object, so the wrapper for the new
             // row is looked up by ID. If the view's filter hides the new row, the move does not
             // make it current.
-            var fr = Schemas.ExtendedAcquisitions.FirstOrDefault(x => x.AcquisitionRow.ID == childRow.ID);
+            var newExtendedAcquisition = Schemas.ExtendedAcquisitions.FirstOrDefault(x => x.AcquisitionRow.ID == childRow.ID);
 
-            Acquisitions.MoveCurrentTo(fr);
+            Acquisitions.MoveCurrentTo(newExtendedAcquisition);
         }
 
         public void AddNewPanorama()
@@ -317,7 +317,7 @@ namespace CytofShared
                 return;
             }
 
-            DataRow dr = (DataRow)childRow;
+            DataRow dr = childRow;
             dr.SetParentRow(parentRow);
             dr.Table.Rows.Add(dr);
         }
@@ -329,7 +329,7 @@ namespace CytofShared
                 return;
             }
 
-            DataRow dr = (DataRow)childRow;
+            DataRow dr = childRow;
             dr.Table.Rows.Add(dr);
         }
 
@@ -503,10 +503,10 @@ namespace CytofShared
 
             // The list is built before any removal so that removing items does not change the
             // sequence being read. X, Y and Z are kept.
-            var eaql = Schemas.ExtendedAcquisitionChannels.Where(x => x.AcquisitionChannelRow.AcquisitionID == acquisition.ID && x.AcquisitionChannelRow.ChannelName != "X" && x.AcquisitionChannelRow.ChannelName != "Y" && x.AcquisitionChannelRow.ChannelName != "Z").ToList();
-            for (var i = 0; i < eaql.Count(); i++)
+            var channelsToRemove = Schemas.ExtendedAcquisitionChannels.Where(x => x.AcquisitionChannelRow.AcquisitionID == acquisition.ID && x.AcquisitionChannelRow.ChannelName != "X" && x.AcquisitionChannelRow.ChannelName != "Y" && x.AcquisitionChannelRow.ChannelName != "Z").ToList();
+            for (var i = 0; i < channelsToRemove.Count(); i++)
             {
-                Schemas.ExtendedAcquisitionChannels.Remove(eaql[i]);
+                Schemas.ExtendedAcquisitionChannels.Remove(channelsToRemove[i]);
             }
         }
 
@@ -541,7 +541,7 @@ namespace CytofShared
             // same corner stored twice can reach four without holding all four positions.
             var numMatchingRows = Schemas.InternalSchema.ROIPoint.Where(x => (x.PanoramaPixelXPos == x1p && x.PanoramaPixelYPos == y1p) || (x.PanoramaPixelXPos == x2p && x.PanoramaPixelYPos == y2p) || (x.PanoramaPixelXPos == x3p && x.PanoramaPixelYPos == y3p) || (x.PanoramaPixelXPos == x4p && x.PanoramaPixelYPos == y4p))
                 .GroupBy(x => x.AcquisitionROIID)
-                .Where((x, y) => x.Count() == 4)
+                .Where(x => x.Count() == 4)
                 .Select(x => x.Key).Count();
 
             // True when at least one region already has four points on the given positions.

@@ -35,8 +35,7 @@ namespace CytofShared
         public object Deserialize(Stream serializationStream)
         {
             var binaryFormatter = new BinaryFormatter(SurrogateSelector, Context) { Binder = Binder };
-            var graph = binaryFormatter.Deserialize(serializationStream);
-            return graph;
+            return binaryFormatter.Deserialize(serializationStream);
         }
 
         #endregion

@@ -229,8 +229,7 @@ namespace CytofShared
                     return null;
                 }
 
-                var row = InternalSchema.PresentationChannel.NewPresentationChannelRow();
-                return row;
+                return InternalSchema.PresentationChannel.NewPresentationChannelRow();
             }
         }
 
@@ -243,8 +242,7 @@ namespace CytofShared
                     return null;
                 }
 
-                var row = InternalSchema.PresentationLine.NewPresentationLineRow();
-                return row;
+                return InternalSchema.PresentationLine.NewPresentationLineRow();
             }
         }
 
@@ -257,8 +255,7 @@ namespace CytofShared
                     return null;
                 }
 
-                var row = InternalSchema.PresentationROIPoint.NewPresentationROIPointRow();
-                return row;
+                return InternalSchema.PresentationROIPoint.NewPresentationROIPointRow();
             }
         }
 
@@ -271,8 +268,7 @@ namespace CytofShared
                     return null;
                 }
 
-                var row = InternalSchema.PresentationROI.NewPresentationROIRow();
-                return row;
+                return InternalSchema.PresentationROI.NewPresentationROIRow();
             }
         }
 
@@ -285,8 +281,7 @@ namespace CytofShared
                     return null;
                 }
 
-                var row = InternalSchema.Presentation.NewPresentationRow();
-                return row;
+                return InternalSchema.Presentation.NewPresentationRow();
             }
         }
 
@@ -303,8 +298,7 @@ namespace CytofShared
                     return null;
                 }
 
-                var row = PublicSchema.AcquisitionChannel.NewAcquisitionChannelRow();
-                return row;
+                return PublicSchema.AcquisitionChannel.NewAcquisitionChannelRow();
             }
         }
 
@@ -317,8 +311,7 @@ namespace CytofShared
                     return null;
                 }
 
-                var row = PublicSchema.AcquisitionROI.NewAcquisitionROIRow();
-                return row;
+                return PublicSchema.AcquisitionROI.NewAcquisitionROIRow();
             }
         }
 
@@ -346,8 +339,7 @@ namespace CytofShared
                     return null;
                 }
 
-                var row = PublicSchema.ROIPoint.NewROIPointRow();
-                return row;
+                return PublicSchema.ROIPoint.NewROIPointRow();
             }
         }
 
@@ -573,13 +565,13 @@ namespace CytofShared
             }
 
             int internalAcqROIID = e.Row.AcquisitionROIID;
-            var publicParent = PublicSchema.Acquisition.FirstOrDefault(x => x.OrderNumber == e.Row.OrderNumber && x.ROIID == internalAcqROIID);
-            if (publicParent == null)
+            var publicRow = PublicSchema.Acquisition.FirstOrDefault(x => x.OrderNumber == e.Row.OrderNumber && x.ROIID == internalAcqROIID);
+            if (publicRow == null)
             {
                 return;
             }
 
-            PublicSchema.Acquisition.Rows.Remove(publicParent);
+            PublicSchema.Acquisition.Rows.Remove(publicRow);
         }
 
         private void AcquisitionChannel_AcquisitionChannelRowChanged(object sender, MCDSchema.AcquisitionChannelRowChangeEvent e)
@@ -615,13 +607,13 @@ namespace CytofShared
             // Reads the parent acquisition while it is still attached. The public channel is
             // matched by its own order number and the ROI of its parent.
             int internalAcqROIID = e.Row.AcquisitionRow.AcquisitionROIID;
-            var publicParent = PublicSchema.AcquisitionChannel.FirstOrDefault(x => x.AcquisitionRow != null && x.OrderNumber == e.Row.OrderNumber && x.AcquisitionRow.ROIID == internalAcqROIID);
-            if (publicParent == null)
+            var publicRow = PublicSchema.AcquisitionChannel.FirstOrDefault(x => x.AcquisitionRow != null && x.OrderNumber == e.Row.OrderNumber && x.AcquisitionRow.ROIID == internalAcqROIID);
+            if (publicRow == null)
             {
                 return;
             }
 
-            PublicSchema.AcquisitionChannel.Rows.Remove(publicParent);
+            PublicSchema.AcquisitionChannel.Rows.Remove(publicRow);
         }
         #endregion
 
@@ -648,13 +640,13 @@ namespace CytofShared
         {
             // Public ROIs are matched by ROIID against the ID of the internal row, so the two must
             // stay equal.
-            var publicParent = PublicSchema.AcquisitionROI.FirstOrDefault(x => x.ROIID == e.Row.ID);
-            if (publicParent == null)
+            var publicRow = PublicSchema.AcquisitionROI.FirstOrDefault(x => x.ROIID == e.Row.ID);
+            if (publicRow == null)
             {
                 return;
             }
 
-            PublicSchema.AcquisitionROI.Rows.Remove(publicParent);
+            PublicSchema.AcquisitionROI.Rows.Remove(publicRow);
         }
         #endregion
 
@@ -689,13 +681,13 @@ namespace CytofShared
             }
 
             int internalAcqROIID = e.Row.AcquisitionROIID;
-            var publicParent = PublicSchema.ROIPoint.FirstOrDefault(x => x.OrderNumber == e.Row.OrderNumber && x.ROIID == internalAcqROIID);
-            if (publicParent == null)
+            var publicRow = PublicSchema.ROIPoint.FirstOrDefault(x => x.OrderNumber == e.Row.OrderNumber && x.ROIID == internalAcqROIID);
+            if (publicRow == null)
             {
                 return;
             }
 
-            PublicSchema.ROIPoint.Rows.Remove(publicParent);
+            PublicSchema.ROIPoint.Rows.Remove(publicRow);
         }
         #endregion
 
@@ -847,7 +839,7 @@ namespace CytofShared
 
                         // Read before the row is removed, because a removed row's values can no
                         // longer be read.
-                        int acuisitionROIID = candidate.AcquisitionRow.AcquisitionROIID;
+                        int acquisitionROIID = candidate.AcquisitionRow.AcquisitionROIID;
                         InternalSchema.Acquisition.Rows.Remove(candidate.AcquisitionRow);
                         InternalSchema.Acquisition.AcceptChanges();
 
@@ -858,7 +850,7 @@ namespace CytofShared
                         // Removing an acquisition also removes the extended ROI it belongs to, and
                         // that ROI's handler then removes the ROI row. If nothing matches, Remove
                         // gets null and changes nothing.
-                        var itemToBeRemoved = ExtendedAcquisitionROIs.FirstOrDefault(x => x.AcquisitionROIRow.ID == acuisitionROIID);
+                        var itemToBeRemoved = ExtendedAcquisitionROIs.FirstOrDefault(x => x.AcquisitionROIRow.ID == acquisitionROIID);
                         ExtendedAcquisitionROIs.Remove(itemToBeRemoved);
                     }
                     break;

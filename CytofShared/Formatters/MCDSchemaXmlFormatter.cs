@@ -38,8 +38,7 @@ namespace CytofShared.Formatters
         {
             var ds = graph as DataSet;
             if (ds == null) return;
-            var encoding = Encoding.Unicode;
-            var serializer = new XmlTextWriter(serializationStream, encoding) { Formatting = System.Xml.Formatting.Indented };
+            var serializer = new XmlTextWriter(serializationStream, Encoding.Unicode) { Formatting = System.Xml.Formatting.Indented };
             ds.WriteXml(serializer, XmlWriteMode.IgnoreSchema);
         }
 
